@@ -1,0 +1,10 @@
+using System.Text.Json;
+
+namespace PeltaVel.AI.Models;
+
+/// <summary>
+/// Holds no members yet.
+/// </summary>
+public class FieldAliasResult
+{
+}

@@ -1,0 +1,8 @@
+namespace PeltaVel.AI.Models;
+
+/// <summary>
+/// Holds no members yet.
+/// </summary>
+public class ReportDecisionScore
+{
+}

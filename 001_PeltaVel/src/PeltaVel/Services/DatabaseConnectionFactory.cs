@@ -1,0 +1,64 @@
+using System;
+using System.Data;
+using Microsoft.Data.Sqlite;
+using Microsoft.Data.SqlClient;
+using System.Data.Common;
+
+namespace PeltaVel.Services
+{
+    public class DatabaseConnectionFactory
+    {
+        public IDbConnection CreateConnection(string providerName, string connectionString)
+        {
+            if (string.IsNullOrWhiteSpace(providerName))
+            {
+                throw new ArgumentException("Provider name is required.", nameof(providerName));
+            }
+
+            if (string.IsNullOrWhiteSpace(connectionString))
+            {
+                throw new ArgumentException("Connection string is required.", nameof(connectionString));
+            }
+
+            if (string.Equals(providerName, "SQLServer", StringComparison.OrdinalIgnoreCase))
+            {
+                connectionString = NormalizeSqlServerConnectionString(connectionString);
+                return new SqlConnection(connectionString);
+            }
+
+            if (string.Equals(providerName, "SQLite", StringComparison.OrdinalIgnoreCase))
+            {
+                return new SqliteConnection(connectionString);
+            }
+
+            if (string.Equals(providerName, "PostgreSql", StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(providerName, "PostgreSQL", StringComparison.OrdinalIgnoreCase))
+            {
+                return new Npgsql.NpgsqlConnection(connectionString);
+            }
+
+            throw new NotSupportedException($"Provider '{providerName}' is not supported.");
+        }
+
+        private string NormalizeSqlServerConnectionString(string connectionString)
+        {
+            string normalized = (connectionString ?? string.Empty).Trim();
+
+            // If callers did not set explicit encryption options, default to modern TLS behavior.
+            if (!normalized.Contains("Encrypt=", StringComparison.OrdinalIgnoreCase))
+            {
+                normalized = normalized.TrimEnd(';') + ";Encrypt=True;";
+            }
+
+            // Keep local/dev certificates usable when the server cert chain is self-signed.
+            // Callers can still override these keys explicitly.
+            if (!normalized.Contains("TrustServerCertificate=", StringComparison.OrdinalIgnoreCase) &&
+                !normalized.Contains("Trust Server Certificate=", StringComparison.OrdinalIgnoreCase))
+            {
+                normalized = normalized.TrimEnd(';') + ";TrustServerCertificate=True;";
+            }
+
+            return normalized;
+        }
+    }
+}
