@@ -53,7 +53,7 @@ public class PathManager
             else
             {
                 basePath = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.Personal),
+                    Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                     ".local",
                     "share"
                 );
@@ -485,7 +485,7 @@ public class PathManager
             else
             {
                 basePath = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.Personal),
+                    Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                     ".local",
                     "share"
                 );

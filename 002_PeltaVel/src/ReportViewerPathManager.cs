@@ -48,7 +48,7 @@ public class ReportViewerPathManager
             }
             else
             {
-                basePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), ".local", "share");
+                basePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share");
             }
         }
         else
@@ -428,7 +428,7 @@ public class ReportViewerPathManager
             var xdgDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             basePath = !string.IsNullOrWhiteSpace(xdgDataHome)
                 ? xdgDataHome
-                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), ".local", "share");
+                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share");
         }
         else
         {

@@ -17,6 +17,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
+using PeltaVel.ReportViewer.Data;
 using PeltaVel.ReportViewer.Models;
 using System.Text.Json;
 using System.Text.RegularExpressions;

@@ -3,6 +3,7 @@ using PeltaVel.Models;
 using PeltaVel.Reporting.Enums;
 using PeltaVel.Reporting.Interfaces;
 using PeltaVel.Reporting.Models;
+using PeltaVel.ReportViewer.Data;
 using PeltaVel.ReportViewer.Models;
 using PeltaVel.Schema.Interfaces;
 using PeltaVel.Schema.Models;

@@ -1,7 +1,6 @@
 using PeltaVel.Helpers;
 using PeltaVel.Models;
 using PeltaVel.ReportViewer.Models;
-using PeltaVel.ReportViewer.Services;
 using PeltaVel.Services;
 using ICSharpCode.SharpZipLib.GZip;
 using ICSharpCode.SharpZipLib.Tar;

@@ -85,7 +85,7 @@ Generate the SQL now:
 
             try
             {
-                var result = await _llmService.CompleteAsync(prompt, maxTokens: 1024);
+                var result = await _llmService.CompleteAsync(prompt, maxOutputTokens: 1024);
 
                 // Models often wrap output in markdown fences despite the prompt. A leading
                 // "```sql" is cut first; the next check then removes a bare "```" only if no sql
