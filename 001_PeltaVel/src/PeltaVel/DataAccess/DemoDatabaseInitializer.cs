@@ -30,24 +30,21 @@ namespace PeltaVel.DataAccess
 
             if (!File.Exists(_demoDbPath))
             {
-                // Opening the connection is enough to create an empty database file. No tables are
-                // created here.
-                using (var connection = new SqliteConnection($"Data Source={_demoDbPath};"))
-                {
-                    connection.Open();
-                }
+                // Deploys the demo database that ships in the installation's Libs folder.
+                File.Copy(_pathManager.GetInstalledDemoSQLiteDatabasePath(), _demoDbPath);
             }
 
             return _demoDbPath;
         }
 
         /// <summary>
-        /// Resets the demo database by deleting and recreating it.
+        /// Resets the demo database by deleting it and deploying the shipped one again.
         /// </summary>
         public void ResetDemoDatabase()
         {
-            // A failed delete is swallowed, so the old file may remain and the reopen below then
-            // simply keeps it.
+            // A failed delete is swallowed, so the old file may remain and the deploy below then
+            // simply keeps it. Pooled connections would still hold the deleted file.
+            SqliteConnection.ClearAllPools();
             if (File.Exists(_demoDbPath))
             {
                 try
@@ -60,13 +57,9 @@ namespace PeltaVel.DataAccess
                 }
             }
 
-            // Open just to ensure DB exists
             try
             {
-                using (var connection = new SqliteConnection($"Data Source={_demoDbPath};"))
-                {
-                    connection.Open();
-                }
+                EnsureDemoDatabaseExists();
             }
             catch (Exception)
             {

@@ -62,9 +62,12 @@ namespace PeltaVel.Schema.Services
                     TableName = reader["TABLE_NAME"]?.ToString() ?? string.Empty,
                     TableType = "TABLE"
                 };
-                table.Columns = await ReadColumnsAsync(connection, schema, table.TableName);
                 tables.Add(table);
             }
+            // A MySqlConnection allows one open data reader, and the columns are read on it.
+            reader.Close();
+            foreach (var table in tables)
+                table.Columns = await ReadColumnsAsync(connection, schema, table.TableName);
             return tables;
         }
 
