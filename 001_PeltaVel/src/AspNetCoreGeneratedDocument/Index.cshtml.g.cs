@@ -46,7 +46,7 @@ global::Microsoft.AspNetCore.Html.HtmlString scriptNonce = RoleAddingMiddleware.
 #line default
 #line hidden
 #nullable disable
-            WriteLiteral("<!-- VIEW: BuildReports/Index.cshtml -->\r\n\r\n\r\n\r\n<div class=\"container py-5\" style=\"margin-top: -40px !important;\">\r\n    <div class=\"row justify-content-center\">\r\n        <div class=\"col-lg-11 col-xl-9\">\r\n            <div class=\"card shadow-sm border-0\" style=\"background-color: #f3f4f6; border-radius: .85rem;\">\r\n                <div class=\"card-body px-3 py-2\" style=\"font-size: 0.82rem;\">\r\n\r\n                    <div class=\"row g-2 align-items-start\">\r\n\r\n                        <div class=\"col-md-5\">\r\n                            <div style=\"display: flex; flex-direction: column;\">\r\n                                <label for=\"savedGroupNameSelect\"\r\n                                       class=\"form-label fw-semibold\"\r\n                                       style=\"font-size: 0.82rem; height: 18px; line-height: 18px; margin: 0 0 4px 0; padding: 0px 0px 0px 4px; white-space: nowrap;\">\r\n                                    Saved Report Groups\r\n                                ");
+            WriteLiteral("<!-- VIEW: BuildReports/Index.cshtml -->\r\n\r\n\r\n\r\n<div class=\"container py-5\" style=\"margin-top: -40px !important;\">\r\n    <div class=\"row justify-content-center\">\r\n        <div class=\"col-lg-11 col-xl-9\">\r\n            <div class=\"card shadow-sm border-0\" style=\"background-color: #f3f4f6; border-radius: .85rem;\">\r\n                <div class=\"card-body px-3 py-2\" style=\"font-size: 0.82rem;\">\r\n                    <form method=\"post\">\r\n                    <div class=\"row g-2 align-items-start\">\r\n\r\n                        <div class=\"col-md-5\">\r\n                            <div style=\"display: flex; flex-direction: column;\">\r\n                                <label for=\"savedGroupNameSelect\"\r\n                                       class=\"form-label fw-semibold\"\r\n                                       style=\"font-size: 0.82rem; height: 18px; line-height: 18px; margin: 0 0 4px 0; padding: 0px 0px 0px 4px; white-space: nowrap;\">\r\n                                    Saved Report Groups\r\n                                ");
             WriteLiteral(@"</label>
 
                                 <select id=""savedGroupNameSelect""
@@ -95,8 +95,12 @@ WriteAttributeValue("", 2536, ViewBag.ReportsName ?? string.Empty, 2536, 38, fal
 #line hidden
 #nullable disable
             EndWriteAttribute();
-            WriteLiteral("\r\n                                       maxlength=\"200\"\r\n                                       placeholder=\"Enter a unique name for this group of reports\"\r\n                                       autocomplete=\"off\"\r\n                                       required />\r\n                            </div>\r\n                        </div>\r\n\r\n                        <div class=\"col-md-2\">\r\n                            <div style=\"display: flex; flex-direction: column;\">\r\n                                <label class=\"form-label fw-semibold\"\r\n                                       style=\"font-size: 0.82rem; height: 18px; line-height: 18px; margin: 0 0 4px 0; padding: 0; visibility: hidden; white-space: nowrap;\">\r\n                                    Save\r\n                                </label>\r\n\r\n                                <button type=\"button\"\r\n                                        id=\"saveGroupButton\"\r\n                                        class=\"btn btn-primary btn-sm w-100\"\r\n                             ");
-            WriteLiteral("           style=\"font-size: 0.82rem; height: 31px; line-height: 1.2; font-weight: 600; border-radius: .45rem; padding-top: 3px; padding-bottom: 3px;\">\r\n                                    Save\r\n                                </button>\r\n                            </div>\r\n                        </div>\r\n\r\n                    </div>\r\n\r\n                </div>\r\n            </div>\r\n        </div>\r\n    </div>\r\n</div>\r\n<br />\r\n<br />\r\n<br />\r\n<br />\r\n<br />\r\n<br />\r\n<br />\r\n<br />\r\n<br />\r\n");
+            WriteLiteral("\r\n                                       maxlength=\"200\"\r\n                                       placeholder=\"Enter a unique name for this group of reports\"\r\n                                       autocomplete=\"off\"\r\n                                       required />\r\n                                <div id=\"reportsNameStatus\" class=\"small mt-1 text-danger\">");
+#nullable restore
+            Write(ViewBag.ReportsNameError);
+#nullable disable
+            WriteLiteral("</div>\r\n                            </div>\r\n                        </div>\r\n\r\n                        <div class=\"col-md-2\">\r\n                            <div style=\"display: flex; flex-direction: column;\">\r\n                                <label class=\"form-label fw-semibold\"\r\n                                       style=\"font-size: 0.82rem; height: 18px; line-height: 18px; margin: 0 0 4px 0; padding: 0; visibility: hidden; white-space: nowrap;\">\r\n                                    Save\r\n                                </label>\r\n\r\n                                <button type=\"submit\"\r\n                                        id=\"saveGroupButton\"\r\n                                        class=\"btn btn-primary btn-sm w-100\"\r\n                             ");
+            WriteLiteral("           style=\"font-size: 0.82rem; height: 31px; line-height: 1.2; font-weight: 600; border-radius: .45rem; padding-top: 3px; padding-bottom: 3px;\">\r\n                                    Save\r\n                                </button>\r\n                            </div>\r\n                        </div>\r\n\r\n                    </div>\r\n                    </form>\r\n                </div>\r\n            </div>\r\n        </div>\r\n    </div>\r\n</div>\r\n<br />\r\n<br />\r\n<br />\r\n<br />\r\n<br />\r\n<br />\r\n<br />\r\n<br />\r\n<br />\r\n");
             DefineSection("Scripts", async() => {
                 WriteLiteral("\r\n    <script");
                 BeginWriteAttribute("nonce", " nonce=\"", 4120, "\"", 4140, 1);
@@ -127,8 +131,14 @@ WriteAttributeValue("", 4128, scriptNonce, 4128, 12, false);
                 WriteLiteral(@"    let activeRequestNumber = 0;
             let savedReportsLookup = {};
 
-            async function checkReportsNameAvailability() {
+            function setStatus(message, cssClass, isError) {
+                reportsNameStatus.textContent = message;
+                reportsNameStatus.className = 'small mt-1 ' + cssClass;
+                reportsNameInput.classList.toggle('is-invalid', isError);
+            }
 
+            async function checkReportsNameAvailability() {
+                const groupName = reportsNameInput.value.trim();
                 if (groupName === lastCheckedValue) {
                     return;
                 }
@@ -159,7 +169,7 @@ WriteAttributeValue("", 4128, scriptNonce, 4128, 12, false);
                         }
                     });
                     const data = await response.json();
-                    if (!response.ok || !data.success || !Array.isArray(data.reportsNames)) {
+                    if (!response.ok || !data.success || !Array.isArray(data.groups)) {
                         savedGroupNameSelect.innerHTML = '';
                         const errorOption = document.createElement('option');
                         errorOption.value = '';
@@ -173,17 +183,17 @@ WriteAttributeValue("", 4128, scriptNonce, 4128, 12, false);
                 WriteLiteral(@"                savedGroupNameSelect.innerHTML = '';
                     const defaultOption = document.createElement('option');
                     defaultOption.value = '';
-                    defaultOption.textContent = data.reportsNames.length > 0
+                    defaultOption.textContent = data.groups.length > 0
                         ? 'Select a saved report group'
                         : 'No saved report groups found';
                     savedGroupNameSelect.appendChild(defaultOption);
-                    data.reportsNames.forEach(function (groupName) {
+                    data.groups.forEach(function (groupName) {
                         const option = document.createElement('option');
                         option.value = groupName;
                         option.textContent = groupName;
                         savedGroupNameSelect.appendChild(option);
                     });
-                    savedGroupNameSelect.disabled = data.reportsNames.length === 0;
+                    savedGroupNameSelect.disabled = data.groups.length === 0;
 
 
                 } catch (error) {
@@ -259,6 +269,9 @@ WriteAttributeValue("", 4128, scriptNonce, 4128, 12, false);
                 const selectedReportsName = savedGroupNameSelect.value || '';
 
                 // loadSavedReportsForGroup(selectedReportsName);
+                if (selectedReportsName) {
+                    window.location.href = '/SavedReports/Group?groupName=' + encodeURIComponent(selectedReportsName);
+                }
             });
 
 

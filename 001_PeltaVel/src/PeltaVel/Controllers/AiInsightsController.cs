@@ -1479,7 +1479,10 @@ ORDER BY PeriodYear, PeriodMonth;";
             using var cmd = connection.CreateCommand();
             cmd.CommandText = sql;
 
-            cmd.Parameters.AddWithValue("@Id", savedReport.Id ?? Guid.NewGuid().ToString());
+            // Ids are stored as SavedReportsController looks them up: a Guid without hyphens.
+            savedReport.Id = Guid.TryParse(savedReport.Id, out var parsedId) ? parsedId.ToString("N")
+                : string.IsNullOrWhiteSpace(savedReport.Id) ? Guid.NewGuid().ToString("N") : savedReport.Id;
+            cmd.Parameters.AddWithValue("@Id", savedReport.Id);
             cmd.Parameters.AddWithValue("@Name", savedReport.Name);
             cmd.Parameters.AddWithValue("@Description", (object?)savedReport.Description ?? DBNull.Value);
             cmd.Parameters.AddWithValue("@ReportOpportunityId", (object?)savedReport.ReportOpportunityId ?? DBNull.Value);
@@ -2087,7 +2090,7 @@ ORDER BY PeriodYear, PeriodMonth;";
                 }
 
                 // INSERT (no matching record found in target group)
-                savedReportId = Guid.NewGuid().ToString();
+                savedReportId = Guid.NewGuid().ToString("N");
 
                 using (var findCmd = connection.CreateCommand())
                 {

@@ -1574,7 +1574,10 @@ ORDER BY column_ordinal;";
                  @ConnectionString, @ParametersJson, @IsParameterized, @DisplaySettingsJson,
                  @ColumnConfigsJson, @DefaultOrderJson, @AiGenerated, @EngineVersion, @GroupName);";
 
-            cmd.Parameters.AddWithValue("@Id", savedReport.Id ?? Guid.NewGuid().ToString());
+            // Ids are stored as SavedReportsController looks them up: a Guid without hyphens.
+            savedReport.Id = Guid.TryParse(savedReport.Id, out var parsedId) ? parsedId.ToString("N")
+                : string.IsNullOrWhiteSpace(savedReport.Id) ? Guid.NewGuid().ToString("N") : savedReport.Id;
+            cmd.Parameters.AddWithValue("@Id", savedReport.Id);
             cmd.Parameters.AddWithValue("@Name", savedReport.Name);
             cmd.Parameters.AddWithValue("@Description", (object?)savedReport.Description ?? DBNull.Value);
             cmd.Parameters.AddWithValue("@ReportOpportunityId", (object?)savedReport.ReportOpportunityId ?? DBNull.Value);

@@ -1,0 +1,98 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using PeltaVel.Reporting.Models;
+using PeltaVel.Reporting.Services;
+
+namespace PeltaVel.Tests;
+
+[Collection("app")]
+public class ReportTests(AppFactory factory)
+{
+    private static FormUrlEncodedContent Form(params (string Key, string Value)[] fields) =>
+        new(fields.Select(f => new KeyValuePair<string, string>(f.Key, f.Value)));
+
+    [Fact]
+    public async Task AGroupIsNamedSuggestedPreviewedAndItsReportSavedRenamedAndDeleted()
+    {
+        var client = factory.CreateClient();
+        string group = "Group " + Guid.NewGuid().ToString("N")[..8];
+
+        var named = await client.PostAsync("/BuildReports/Index", Form(("groupName", group)));
+        Assert.Contains("/Reports", named.RequestMessage!.RequestUri!.AbsolutePath);
+        string demo = "Data Source=" + Path.Combine(factory.WritableFolder("DemoDatabases"), "SQLite", "Chinook_Sqlite.aidb");
+
+        var list = await (await client.PostAsync("/Reports/Generate", Form(("providerName", "SQLite"), ("connectionString", demo), ("groupName", group)))).Content.ReadAsStringAsync();
+        Assert.Contains("export_Invoice", list);
+        Assert.Contains("join_Invoice_Customer", list);
+
+        var preview = (string page) => client.PostAsync("/Reports/Preview", Form(("reportKey", "export--invoice"), ("providerName", "SQLite"),
+            ("connectionString", demo), ("groupName", group), ("previewPageNumber", page)));
+        var first = await (await preview("1")).Content.ReadAsStringAsync();
+        var second = await (await preview("2")).Content.ReadAsStringAsync();
+        Assert.Contains("50 row(s)", first);
+        Assert.Contains("Page 2", second);
+        Assert.DoesNotContain("50 row(s)", second);
+
+        var saved = await (await client.PostAsync("/Reports/SaveReport", Form(("Name", "Invoices"), ("SqlText", "SELECT * FROM Invoice"),
+            ("ProviderName", "SQLite"), ("ConnectionString", demo), ("GroupName", group)))).Content.ReadFromJsonAsync<JsonElement>();
+        string id = saved.GetProperty("reportId").GetString()!;
+
+        var renamed = await client.PostAsJsonAsync("/SavedReports/RenameReport", new { Id = id, NewName = "All invoices" });
+        Assert.True((await renamed.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("success").GetBoolean());
+        var groups = await client.GetStringAsync("/SavedReports/GetGroupNames");
+        Assert.Contains(group, groups);
+        var reports = await client.GetStringAsync("/SavedReports/GetReportsByReportsName?groupName=" + Uri.EscapeDataString(group));
+        Assert.Contains("All invoices", reports);
+
+        var deleted = await client.PostAsJsonAsync("/SavedReports/DeleteReport", new { Id = id });
+        Assert.True((await deleted.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("success").GetBoolean());
+    }
+
+    [Fact]
+    public async Task NamingAGroupRefusesAnEmptyAndAnExistingName()
+    {
+        var client = factory.CreateClient();
+        string group = "Taken " + Guid.NewGuid().ToString("N")[..8];
+        await client.PostAsJsonAsync("/SavedReports/SaveReport", new { Name = "One", GroupName = group, SqlText = "SELECT 1", ProviderName = "SQLite" });
+
+        Assert.Contains("Please enter a name for this group of reports.", await (await client.PostAsync("/BuildReports/Index", Form(("groupName", " ")))).Content.ReadAsStringAsync());
+        Assert.Contains("That Reports Name already exists.", await (await client.PostAsync("/BuildReports/Index", Form(("groupName", group.ToUpperInvariant())))).Content.ReadAsStringAsync());
+    }
+
+    private static async Task<ReportExecutionResult> Run(string sql, string connectionString, ReportExecutionRequest request)
+    {
+        var report = new ReportOpportunity { SourceProvider = "SQLite", QueryTemplate = new QueryTemplateDefinition { SqlText = sql } };
+        return await new ReportPreviewExecutor().ExecutePreviewAsync(report, request, connectionString);
+    }
+
+    [Fact]
+    public async Task PreviewExecutorPagesAndAppliesOnlyActiveValueFilters()
+    {
+        string cs = TestDatabases.CreateSqliteFile(@"
+            CREATE TABLE Sale (SaleId INTEGER PRIMARY KEY, City TEXT, Amount REAL, SaleDate TEXT);
+            INSERT INTO Sale VALUES (1,'Oslo',10,'2024-01-01'),(2,'Rome',20,'2024-02-01'),(3,'Oslo',30,'2024-03-01'),(4,'Lima',40,'2024-04-01'),(5,'Rome',50,'2024-05-01');");
+        const string sql = "SELECT SaleId, City, Amount, SaleDate FROM Sale ORDER BY SaleId;";
+
+        var page = await Run(sql, cs, new ReportExecutionRequest { RowLimit = 2, RowOffset = 2 });
+        Assert.Equal(new long[] { 3, 4 }, page.Rows.Select(r => (long)r["SaleId"]));
+
+        string Filters(params object[] filters) => JsonSerializer.Serialize(filters);
+        var and = await Run(sql, cs, new ReportExecutionRequest { ColumnConfigsJson = Filters(
+            new { name = "City", filterState = "Active", filterOperator = "Equals", filterValue = "Oslo" },
+            new { name = "Amount", filterState = "Active", filterOperator = "Greater Than", filterValue = "15" }) });
+        Assert.Equal(new long[] { 3 }, and.Rows.Select(r => (long)r["SaleId"]));
+
+        var or = await Run(sql, cs, new ReportExecutionRequest { ColumnFilterMode = "OR", ColumnConfigsJson = Filters(
+            new { name = "City", filterState = "Active", filterOperator = "Starts With", filterValue = "Li" },
+            new { name = "Amount", filterState = "Active", filterOperator = "Less Than", filterValue = "15" }) });
+        Assert.Equal(new long[] { 1, 4 }, or.Rows.Select(r => (long)r["SaleId"]));
+
+        // Id and date columns, inactive filters and filters without a value are left out.
+        var ignored = await Run(sql, cs, new ReportExecutionRequest { ColumnConfigsJson = Filters(
+            new { name = "SaleId", filterState = "Active", filterOperator = "Equals", filterValue = "1" },
+            new { name = "Sale_Date", filterState = "Active", filterOperator = "Equals", filterValue = "x" },
+            new { name = "City", filterState = "Inactive", filterOperator = "Equals", filterValue = "Rome" },
+            new { name = "City", filterState = "Active", filterOperator = "Contains", filterValue = "" }) });
+        Assert.Equal(5, ignored.Rows.Count);
+    }
+}
