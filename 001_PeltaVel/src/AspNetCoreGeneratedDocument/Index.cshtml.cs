@@ -340,7 +340,7 @@ Write(Url.Action("ExportFiles", "Export"));
             // readyState 4 means the request has finished, whatever the outcome. Earlier states
             // return early so the button is not re-enabled while the export is still running. A
             // body that is empty or is not valid JSON leaves response null, which the status
-            // branches below allow for. On a 2xx status, message, destinationFolder and files are
+            // branches below allow for. On a 2xx status, message, destinationFolder and filesCopied are
             // read from the JSON only when present. Each is escaped before it joins the HTML
             // string, because that string is shown with isHtml set.
             WriteLiteral(@"', true);
@@ -374,10 +374,10 @@ Write(Url.Action("ExportFiles", "Export"));
             // the raw response text, then the fixed "Export failed." text. All of these go through
             // the plain-text path, so the raw response body is escaped rather than rendered as
             // markup.
-            WriteLiteral(@"se && response.files && response.files.length) {
+            WriteLiteral(@"se && response.filesCopied && response.filesCopied.length) {
                         html += '<div class=""mt-2""><strong>Files copied:</strong><ul class=""mb-0 mt-1"">';
 
-                        response.files.forEach(function (file) {
+                        response.filesCopied.forEach(function (file) {
                             html += '<li><code>' + escapeHtml(file) + '</code></li>';
                         });
 

@@ -1700,7 +1700,7 @@ ORDER BY PeriodYear, PeriodMonth;";
             string dbPath = pathManager.GetSavedReportsDatabasePath();
 
             // Delegate to the ReportViewer controller.
-            return RedirectToAction("LoadSavedReport", "ReportViewer", new { reportId = reportId });
+            return RedirectToAction("Viewer", "ReportViewer", new { reportId = reportId });
         }
 
         private async Task IncrementExecutionCountAsync(string reportId, string connectionString)

@@ -1827,7 +1827,7 @@ ORDER BY column_ordinal;";
             PathManager pathManager = new PathManager();
             var savedReportsDb = pathManager.GetSavedReportsDatabasePath();
 
-            return RedirectToAction("LoadSavedReport", "ReportViewer", new { reportId = reportId });
+            return RedirectToAction("Viewer", "ReportViewer", new { reportId = reportId });
         }
         private async Task IncrementExecutionCountAsync(string reportId, string connectionString)
         {

@@ -48,7 +48,7 @@ namespace PeltaVel.ReportViewer.Controllers
             return View("~/Views/Shared/ReportViewer.cshtml", model);
         }
         [HttpGet]
-        public IActionResult Asset(string assetPath)
+        public IActionResult Asset([FromQuery(Name = "path")] string assetPath)
         {
             if (string.IsNullOrWhiteSpace(assetPath))
                 return Content("Asset action was hit, but assetPath was empty.", "text/plain");
