@@ -1,3 +1,4 @@
+using Microsoft.Data.Sqlite;
 using PeltaVel.AI.Interfaces;
 using PeltaVel.AI.Services;
 using PeltaVel.DataAccess;
@@ -38,6 +39,16 @@ var app = builder.Build();
 
 // The Reports and AiInsights controllers read SavedReports.aidb without creating it.
 app.Services.GetRequiredService<AppDatabaseInitializer>().InitializeSavedReportsDatabase();
+
+// The settings (sounds, selected database) live in pandata.aidb, which the Settings actions read
+// without creating it.
+using (var settings = new SqliteConnection("Data Source=" + Path.Combine(new PathManager().GetWritableFolder("Libs"), "pandata.aidb")))
+{
+    settings.Open();
+    using var command = settings.CreateCommand();
+    command.CommandText = "CREATE TABLE IF NOT EXISTS Settings (Key TEXT PRIMARY KEY, Value TEXT);";
+    command.ExecuteNonQuery();
+}
 
 if (!app.Environment.IsDevelopment())
 {

@@ -26,7 +26,7 @@ public class StartTests(AppFactory factory)
             .Where(t => typeof(ControllerBase).IsAssignableFrom(t) && !t.IsAbstract)
             .ToList();
 
-        Assert.Equal(16, controllers.Count);
+        Assert.Equal(17, controllers.Count);
         foreach (var type in controllers)
             Assert.NotNull(ActivatorUtilities.CreateInstance(scope.ServiceProvider, type));
     }

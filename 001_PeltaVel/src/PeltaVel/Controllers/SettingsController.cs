@@ -951,8 +951,10 @@ voiceText + "\r\n\r\n" +
         /// </summary>
         private void StartOllamaHidden(PathManager pm, string ollamaExe)
         {
+            // The executable's own folder: it may be the writable Ollama folder, and the
+            // installation one may not exist.
             string ollamaFolder =
-                pm.GetInstallationFolder("Ollama");
+                Path.GetDirectoryName(ollamaExe);
 
             string modelsFolder =
                 pm.GetWritableFolder(Path.Combine("Ollama", "Models"));
