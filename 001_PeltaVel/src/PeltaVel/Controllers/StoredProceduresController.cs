@@ -185,7 +185,7 @@ namespace PeltaVel.Controllers
             await conn.OpenAsync();
 
             await using var cmd = new NpgsqlCommand(@"
-                SELECT pg_get_functiondef((SELECT oid FROM pg_proc p 
+                SELECT pg_get_functiondef((SELECT p.oid FROM pg_proc p 
                     JOIN pg_namespace n ON p.pronamespace = n.oid 
                     WHERE n.nspname || '.' || p.proname = @name));", conn);
 
