@@ -28,7 +28,8 @@ namespace PeltaVel.Controllers
         private bool bRequire = false;
         private static readonly string AppID = "YOUR_APP_ID";
 
-        static readonly string ConnectionString = @"Data Source=203.0.113.10;Initial Catalog=Software;User ID=YOUR_USER_ID;Password=YOUR_PASSWORD;Integrated Security=False;MultipleActiveResultSets=True;TrustServerCertificate=False;";
+        // The licence server, from the LicenseServer connection string in appsettings.json.
+        string ConnectionString => _config.GetConnectionString("LicenseServer");
         public string ExceptionMessage = "";
         private readonly Microsoft.AspNetCore.Hosting.Server.IServer _server;
         private readonly Microsoft.Extensions.Configuration.IConfiguration _config;
@@ -43,6 +44,33 @@ namespace PeltaVel.Controllers
             _env = env;
             _httpContextAccessor = httpContextAccessor;
         }
+        /// <summary>
+        /// Asks the licence server whether this machine's serial and the purchase email are
+        /// licensed, and writes the licence file only when it says so.
+        /// </summary>
+        [IgnoreAntiforgeryToken]
+        [HttpPost]
+        public IActionResult Authorize([FromBody] AuthorizeRequest request)
+        {
+            string email = (request?.Email ?? string.Empty).Trim();
+
+            if (string.IsNullOrWhiteSpace(email))
+                return BadRequest(new { success = false, message = "Please enter the email address used for the purchase." });
+
+            LicenseInfo info = new LicenseService(ConnectionString).GetLicenseInfo(BlackBox.HDDSerial.GetSerial(AppID), email);
+
+            if (info == null || !info.IsLicensed)
+                return Ok(new { success = false, message = "NOT AUTHORIZED: no PRO licence was found for this machine and email." });
+
+            bool authorized = LicenseProcessor.WriteLicenseFile(AppID, info.Email, info.AuthCode?.ToString(), info.Options);
+
+            return Ok(new
+            {
+                success = authorized,
+                message = authorized ? "PRO version authorized." : "The licence was written but could not be verified."
+            });
+        }
+
         public IActionResult LaunchHelp()
         {
             string sUrl = "https://help.example/Manual#settings";
@@ -1330,6 +1358,10 @@ INSERT INTO Invoices (InvoiceId, CustomerId, Total, InvoiceDate) VALUES
         public class SoundRequest
         {
             public string SoundKey { get; set; } = string.Empty;
+        }
+        public class AuthorizeRequest
+        {
+            public string Email { get; set; }
         }
         public class Voice2SqlDemoRequest
         {
