@@ -42,7 +42,7 @@ app.Services.GetRequiredService<AppDatabaseInitializer>().InitializeSavedReports
 
 // The settings (sounds, selected database) live in pandata.aidb, which the Settings actions read
 // without creating it.
-using (var settings = new SqliteConnection("Data Source=" + Path.Combine(new PathManager().GetWritableFolder("Libs"), "pandata.aidb")))
+using (var settings = new SqliteConnection("Data Source=" + Path.Combine(app.Services.GetRequiredService<PathManager>().GetWritableFolder("Libs"), "pandata.aidb")))
 {
     settings.Open();
     using var command = settings.CreateCommand();

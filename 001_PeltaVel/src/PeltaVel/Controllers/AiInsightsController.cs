@@ -1479,9 +1479,8 @@ ORDER BY PeriodYear, PeriodMonth;";
             using var cmd = connection.CreateCommand();
             cmd.CommandText = sql;
 
-            // Ids are stored as SavedReportsController looks them up: a Guid without hyphens.
-            savedReport.Id = Guid.TryParse(savedReport.Id, out var parsedId) ? parsedId.ToString("N")
-                : string.IsNullOrWhiteSpace(savedReport.Id) ? Guid.NewGuid().ToString("N") : savedReport.Id;
+            // Ids are stored in the form SavedReportsController looks them up by.
+            savedReport.Id = SavedReportsController.NormalizeReportId(savedReport.Id) ?? Guid.NewGuid().ToString("N");
             cmd.Parameters.AddWithValue("@Id", savedReport.Id);
             cmd.Parameters.AddWithValue("@Name", savedReport.Name);
             cmd.Parameters.AddWithValue("@Description", (object?)savedReport.Description ?? DBNull.Value);

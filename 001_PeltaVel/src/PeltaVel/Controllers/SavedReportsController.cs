@@ -649,7 +649,7 @@ namespace PeltaVel.Controllers
                 .ToLowerInvariant();
         }
 
-        private static string? NormalizeReportId(string? id)
+        internal static string? NormalizeReportId(string? id)
         {
             if (string.IsNullOrWhiteSpace(id))
             {
