@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using PeltaVel.Reporting.Models;
 using PeltaVel.Reporting.Services;
 
@@ -34,8 +35,15 @@ public class ReportTests(AppFactory factory)
         Assert.DoesNotContain("50 row(s)", second);
 
         var saved = await (await client.PostAsync("/Reports/SaveReport", Form(("Name", "Invoices"), ("SqlText", "SELECT * FROM Invoice"),
-            ("ProviderName", "SQLite"), ("ConnectionString", demo), ("GroupName", group)))).Content.ReadFromJsonAsync<JsonElement>();
+            ("ProviderName", "SQLite"), ("ConnectionString", demo), ("GroupName", group), ("OriginalKey", "export--invoice")))).Content.ReadFromJsonAsync<JsonElement>();
         string id = saved.GetProperty("reportId").GetString()!;
+
+        // Save on the saved report's Preview page sends back its original key, so the list's Preview still finds it.
+        var savedPage = await (await client.PostAsync("/Reports/Preview", Form(("reportKey", id)))).Content.ReadAsStringAsync();
+        string originalKey = JsonSerializer.Deserialize<string>(Regex.Match(savedPage, "originalKey: (\".*?\")").Groups[1].Value)!;
+        await client.PostAsJsonAsync("/SavedReports/UpdateReport", new { Id = id, Name = "Invoices", GroupName = group, OriginalKey = originalKey,
+            SqlText = "SELECT * FROM Invoice", ProviderName = "SQLite", ConnectionString = demo });
+        Assert.Contains("savedId: '" + id + "'", await (await preview("1")).Content.ReadAsStringAsync());
 
         var renamed = await client.PostAsJsonAsync("/SavedReports/RenameReport", new { Id = id, NewName = "All invoices" });
         Assert.True((await renamed.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("success").GetBoolean());

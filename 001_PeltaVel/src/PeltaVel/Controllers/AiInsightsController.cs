@@ -1205,6 +1205,7 @@ ORDER BY PeriodYear, PeriodMonth;";
                 report = new ReportOpportunity
                 {
                     Id = Guid.TryParse(saved.Id, out var g) ? g : Guid.NewGuid(),
+                    Key = saved.OriginalKey,
                     Name = saved.Name,
                     ShortDescription = saved.Description ?? "Saved Report",
                     SourceProvider = effectiveProvider,
@@ -1298,6 +1299,7 @@ ORDER BY PeriodYear, PeriodMonth;";
             ViewBag.ReportsName = groupName ?? string.Empty;
             ViewBag.CurrentSavedReportId = saved?.Id ?? null;
             ViewBag.DisplaySettingsJson = saved?.DisplaySettingsJson ?? "{}";
+            ViewBag.ParametersJson = saved?.ParametersJson;
 
             return View("Preview", viewModel);
         }

@@ -1230,6 +1230,7 @@ ORDER BY column_ordinal;";
                 report = new ReportOpportunity
                 {
                     Id = Guid.TryParse(saved.Id, out var g) ? g : Guid.NewGuid(),
+                    Key = saved.OriginalKey,
                     Name = saved.Name,
                     ShortDescription = saved.Description ?? "Saved Report",
                     SourceProvider = effectiveProvider,
@@ -1369,6 +1370,7 @@ ORDER BY column_ordinal;";
             ViewBag.ReportsName = saved?.GroupName ?? groupName ?? string.Empty;
             ViewBag.CurrentSavedReportId = saved?.Id ?? string.Empty;
             ViewBag.DisplaySettingsJson = saved?.DisplaySettingsJson ?? "{}";
+            ViewBag.ParametersJson = saved?.ParametersJson;
             ViewBag.IsAiInsightReport = isAiInsightReport;
             ViewBag.AiInsightSqlLockedMessage = "This is an Ai Insights report. The SQL is used only to retrieve raw data. The finished report is created by the Ai Insights engine, so the SQL cannot be edited here.";
 

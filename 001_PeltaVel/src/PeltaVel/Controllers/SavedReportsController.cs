@@ -300,6 +300,7 @@ namespace PeltaVel.Controllers
             {
                 success = true,
                 id = normalizedId,
+                displaySettingsJson = displaySettingsForSave,
                 message = "Report saved successfully."
             });
         }
