@@ -15,6 +15,8 @@ public class AppFactory : WebApplicationFactory<Program>
     }
 
     public string WritableFolder(string name) => Path.Combine(DataHome, "PeltaVel", name);
+
+    public string SavedReports => "Data Source=" + Path.Combine(WritableFolder("Libs"), "SavedReports.aidb");
 }
 
 [CollectionDefinition("app")]

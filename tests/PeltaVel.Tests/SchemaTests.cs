@@ -35,6 +35,19 @@ public class SchemaTests(AppFactory factory)
     }
 
     [Fact]
+    public async Task SqliteReaderCountsOnlyASingleIntegerKeyAsIdentity()
+    {
+        string connectionString = TestDatabases.CreateSqliteFile(@"
+            CREATE TABLE Pair (A INTEGER, B INTEGER, PRIMARY KEY (A, B));
+            CREATE TABLE Single (Id INTEGER PRIMARY KEY);");
+
+        var schema = await new SqliteSchemaReader().ReadSchemaAsync(connectionString);
+
+        Assert.DoesNotContain(schema.Tables.Single(t => t.TableName == "Pair").Columns, c => c.IsIdentity);
+        Assert.True(schema.Tables.Single(t => t.TableName == "Single").Columns.Single().IsIdentity);
+    }
+
+    [Fact]
     public async Task ReadRefusesABlankConnectionString()
     {
         var response = await factory.CreateClient().PostAsync("/Schema/Read", new FormUrlEncodedContent(new Dictionary<string, string>

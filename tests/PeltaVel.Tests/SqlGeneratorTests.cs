@@ -1,8 +1,10 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using PeltaVel.AI.Interfaces;
 using PeltaVel.Reporting.Enums;
 using PeltaVel.Reporting.Interfaces;
 using PeltaVel.Reporting.Models;
+using PeltaVel.Reporting.Services;
 
 namespace PeltaVel.Tests;
 
@@ -62,5 +64,50 @@ public class SqlGeneratorTests(AppFactory factory)
         Assert.Equal(expected.Count, byCountry.Count);
         Assert.Equal(94L, byCountry.Sum(r => (long)r[2]));
         Assert.Equal(expected.Sum(r => Convert.ToDouble(r[1])), byCountry.Sum(r => Convert.ToDouble(r[1])), 6);
+    }
+
+    /// <summary>
+    /// A configured model that answers with the given text and keeps the prompt it was sent.
+    /// </summary>
+    private sealed class Model(string answer) : ILocalLlmService
+    {
+        public string Prompt = string.Empty;
+        public string ModelName => "test";
+        public bool IsConfigured => true;
+        public Task<string> CompleteAsync(string prompt, int maxOutputTokens = 256, CancellationToken cancellationToken = default)
+        {
+            Prompt = prompt;
+            return Task.FromResult(answer);
+        }
+        public Task<string> CompleteJsonAsync(string prompt, int maxOutputTokens = 512, CancellationToken cancellationToken = default) => CompleteAsync(prompt);
+    }
+
+    private sealed class Aliases(bool fail) : IFieldAliasService
+    {
+        public Task<Dictionary<string, string>> GenerateAliasesAsync(IEnumerable<string> fieldNames, CancellationToken cancellationToken = default) =>
+            fail ? throw new InvalidOperationException("alias service down") : Task.FromResult(fieldNames.ToDictionary(n => n, n => n));
+    }
+
+    [Fact]
+    public async Task TheModelGeneratorsKeepTheWholeQueryDropRowLimitsAndFallBackWhenAliasesFail()
+    {
+        var report = new ReportOpportunity { SourceProvider = "SQLite", Name = "Sales" };
+        report.Tables.Add(new ReportTableUsage { TableName = "Sale", Alias = "t1", IsPrimaryTable = true });
+        report.Columns.Add(new ReportColumnUsage { TableName = "Sale", ColumnName = "City", IsDisplayed = true });
+        report.Metrics.Add(new ReportMetricDefinition { Name = "Units", SourceColumn = "Quantity", DataType = "integer", AggregateFunction = AggregateFunction.Sum });
+        report.Metrics.Add(new ReportMetricDefinition { Name = "Paid", SourceColumn = "AmountPaid", DataType = "decimal", AggregateFunction = AggregateFunction.Sum });
+
+        var sqlite = new Model("-- Report: Sales\nSELECT City,\n-- units\nSUM(Quantity)\n-- grouping\nFROM Sale GROUP BY City\nLIMIT 10 OFFSET 5");
+        string cleaned = (await new AiReportSqliteGenerator(sqlite, new Aliases(false)).GenerateSqlAsync(report)).SqlText;
+        Assert.Contains("FROM Sale GROUP BY City", cleaned);
+        Assert.DoesNotContain("LIMIT", cleaned);
+        Assert.DoesNotContain("OFFSET", cleaned);
+        Assert.Contains("Metrics: Sum(Quantity) AS Units, Sum(AmountPaid) AS Paid", sqlite.Prompt);
+
+        var postgres = new AiReportPostgreSQLGenerator(new Model("SELECT \"City\" FROM \"Sale\"\nLIMIT 10"), new Aliases(false));
+        Assert.DoesNotContain("LIMIT", (await postgres.GenerateSqlAsync(report)).SqlText);
+
+        var fallback = await new AiReportSqlServerGenerator(new Model("SELECT 1"), new Aliases(true)).GenerateSqlAsync(report);
+        Assert.Contains("AI failed", fallback.Notes);
     }
 }

@@ -28,6 +28,20 @@ public class StoredProcedureTests(AppFactory factory)
     }
 
     [Fact]
+    public async Task AnOverloadedPostgreSqlFunctionShowsEveryOverload()
+    {
+        TestDatabases.ExecutePostgreSql(@"
+            CREATE OR REPLACE FUNCTION fn_test_twice(a int) RETURNS int LANGUAGE sql AS $$ SELECT a * 2 $$;
+            CREATE OR REPLACE FUNCTION fn_test_twice(a text) RETURNS text LANGUAGE sql AS $$ SELECT a || a $$;");
+
+        var text = await factory.CreateClient().GetFromJsonAsync<JsonElement>("/StoredProcedures/GetStoredProcedureText?providerName=PostgreSQL&connectionString="
+            + Uri.EscapeDataString(TestDatabases.PostgreSql) + "&procedureName=public.fn_test_twice");
+
+        Assert.Contains("a * 2", text.GetProperty("procedureText").GetString());
+        Assert.Contains("a || a", text.GetProperty("procedureText").GetString());
+    }
+
+    [Fact]
     public async Task AMissingConnectionStringIsRefused()
     {
         var response = await factory.CreateClient().GetAsync("/StoredProcedures/GetStoredProceduresList?providerName=PostgreSQL&connectionString=");

@@ -29,6 +29,18 @@ public static class TestDatabases
     }
 
     /// <summary>
+    /// Runs SQL on a SQLite file and returns the first value it selects.
+    /// </summary>
+    public static object? ExecuteSqlite(string connectionString, string sql)
+    {
+        using var connection = new SqliteConnection(connectionString);
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        return command.ExecuteScalar();
+    }
+
+    /// <summary>
     /// A new SQLite file holding the given SQL; returns its connection string.
     /// </summary>
     public static string CreateSqliteFile(string sql)

@@ -38,6 +38,33 @@ public class ViewerTests(AppFactory factory)
         Assert.Contains("DataTable", await asset.Content.ReadAsStringAsync());
     }
 
+    [Theory]
+    [InlineData("PostgreSQL", TestDatabases.PostgreSql)]
+    [InlineData("MariaDB", TestDatabases.MariaDb)]
+    public async Task ColumnFiltersNarrowAPagedPostgreSqlOrMariaDbReport(string provider, string connectionString)
+    {
+        const string sales = "DROP TABLE IF EXISTS viewer_sales; CREATE TABLE viewer_sales (city VARCHAR(20), amount DECIMAL(10,2));" +
+            "INSERT INTO viewer_sales VALUES ('Oslo', 10), ('Rome', 20), ('Lisbon', 1);";
+        if (provider == "PostgreSQL")
+            TestDatabases.ExecutePostgreSql(sales);
+        else
+            TestDatabases.ExecuteMariaDb(sales);
+        var client = factory.CreateClient();
+        var saved = await client.PostAsJsonAsync("/SavedReports/SaveReport", new { Name = "Sales", GroupName = "Filters " + Guid.NewGuid().ToString("N")[..8],
+            SqlText = "SELECT city, amount FROM viewer_sales", ProviderName = provider, ConnectionString = connectionString });
+        string id = (await saved.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
+        string filters = JsonSerializer.Serialize(new object[]
+        {
+            new { name = "city", filterState = "Active", filterOperator = "Contains", filterValue = "s" },
+            new { name = "amount", filterState = "Active", filterOperator = "Greater Than", filterValue = "5" }
+        });
+
+        var page = await client.GetFromJsonAsync<JsonElement>($"/ReportViewer/LoadReportData?reportId={id}&draw=1&start=0&length=10&columnConfigsJson={Uri.EscapeDataString(filters)}");
+
+        Assert.Equal(1, page.GetProperty("recordsFiltered").GetInt32());
+        Assert.Equal("Oslo", page.GetProperty("data")[0].GetProperty("city").GetString());
+    }
+
     [Fact]
     public async Task TheFreeViewerStopsAt500Rows()
     {

@@ -352,7 +352,7 @@ Write(Url.Action("ExportFiles", "Export"));
                 }
 
                 button.disabled = false;
-                button.textContent = 'Export for C#';
+                button.innerHTML = 'Export for<br />Apps & Websites';
 
                 let response = null;
 
@@ -401,7 +401,7 @@ Write(Url.Action("ExportFiles", "Export"));
 
             xhr.onerror = function () {
                 button.disabled = false;
-                button.textContent = 'Export for C#';
+                button.innerHTML = 'Export for<br />Apps & Websites';
                ");
             // escapeHtml replaces & first, so the entities added by the later replacements are not
             // escaped a second time. Any falsy value, including null, undefined and 0, renders as

@@ -111,10 +111,8 @@ using PeltaVel;
     int workspaceWidth = Math.Max(contentWidth, 1200);
     int workspaceHeight = Math.Max(contentHeight, 800);
 
-    // Keys compare case-insensitively, so two tables whose names differ only by case share one
-    // entry. The later table in sort order overwrites the earlier one, and both cards are then
-    // placed at the later position.
-    var positions = new Dictionary<string, (int Left, int Top, int CenterX, int CenterY)>(StringComparer.OrdinalIgnoreCase);
+    // Keys compare with case, so two tables whose names differ only by case get a position each.
+    var positions = new Dictionary<string, (int Left, int Top, int CenterX, int CenterY)>(StringComparer.Ordinal);
 
     for (int i = 0; i < orderedTables.Count; i++)
     {
@@ -154,7 +152,7 @@ using PeltaVel;
 
     // This must produce exactly the TableKey format, or the script finds no card for an endpoint
     // and silently skips that curve. nodeMap in the script is a plain object, so that lookup is
-    // case-sensitive even though the positions dictionary here is not.
+    // case-sensitive, as the positions dictionary here is.
     static string EndpointKey(string? schemaName, string tableName)
     {
         return $"{schemaName}|{tableName}";
@@ -929,7 +927,8 @@ WriteAttributeValue("", 21061, scriptNonce, 21061, 12, false);
             var nodeMap = {};
             var storageKey = 'schema-map-layout:' + (workspace.dataset.schemaMapId || '");
 #nullable restore
-                                                                                       Write(Model?.DatabaseName ?? "default");
+                                                                                       // JavaScript-encoded, as it lands inside a script string.
+                                                                                       Write(Html.Raw(System.Text.Encodings.Web.JavaScriptEncoder.Default.Encode(Model?.DatabaseName ?? "default")));
 
 #line default
 #line hidden

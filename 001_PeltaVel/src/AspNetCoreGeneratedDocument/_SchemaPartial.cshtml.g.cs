@@ -253,7 +253,7 @@ using System.Text.Json;
                     WriteLiteral("</h2>\r\n                                    <div class=\"text-muted small\">\r\n                                        Table Type: ");
                     Write(table.TableType);
                     WriteLiteral("\r\n                                    </div>\r\n                                </div>\r\n\r\n                                <div class=\"d-flex flex-wrap gap-2\">\r\n                                    <span class=\"badge text-bg-primary\">");
-                    Write(table.Columns.Count);
+                    Write(table.Columns?.Count ?? 0);
                     WriteLiteral(" Columns</span>\r\n                                    <span class=\"badge text-bg-success\">");
                     Write(outgoing.Count);
                     WriteLiteral(" Outgoing</span>\r\n                                    <span class=\"badge text-bg-secondary\">");

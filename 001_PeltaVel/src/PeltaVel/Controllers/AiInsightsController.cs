@@ -195,7 +195,7 @@ namespace PeltaVel.Controllers
                 normalizedName.Contains("birth") ||
                 normalizedName.Contains("hire") ||
                 normalizedName.Contains("start") ||
-                normalizedName.Contains("end") ||
+                normalizedName.StartsWith("end") ||
                 normalizedName.Contains("due") ||
                 normalizedName.Contains("ship") ||
                 normalizedName.Contains("delivery") ||
@@ -1048,7 +1048,7 @@ ORDER BY PeriodYear, PeriodMonth;";
 
             string stringValue = value.ToString() ?? string.Empty;
 
-            if (decimal.TryParse(stringValue, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal parsedInvariant))
+            if (decimal.TryParse(stringValue, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out decimal parsedInvariant))
             {
                 return parsedInvariant;
             }
@@ -1469,14 +1469,22 @@ ORDER BY PeriodYear, PeriodMonth;";
             await connection.OpenAsync();
 
             const string sql = @"
-                INSERT OR REPLACE INTO SavedReports
+                INSERT INTO SavedReports
                 (Id, Name, Description, ReportOpportunityId, OriginalKey, SqlText, ProviderName,
                  ConnectionString, ParametersJson, IsParameterized, DisplaySettingsJson,
                  ColumnConfigsJson, DefaultOrderJson, AiGenerated, EngineVersion, GroupName)
                 VALUES
                 (@Id, @Name, @Description, @ReportOpportunityId, @OriginalKey, @SqlText, @ProviderName,
                  @ConnectionString, @ParametersJson, @IsParameterized, @DisplaySettingsJson,
-                 @ColumnConfigsJson, @DefaultOrderJson, @AiGenerated, @EngineVersion, @GroupName);";
+                 @ColumnConfigsJson, @DefaultOrderJson, @AiGenerated, @EngineVersion, @GroupName)
+                ON CONFLICT(Id) DO UPDATE SET
+                    Name = excluded.Name, Description = excluded.Description, ReportOpportunityId = excluded.ReportOpportunityId,
+                    OriginalKey = excluded.OriginalKey, SqlText = excluded.SqlText, ProviderName = excluded.ProviderName,
+                    ConnectionString = excluded.ConnectionString, ParametersJson = excluded.ParametersJson,
+                    IsParameterized = excluded.IsParameterized, DisplaySettingsJson = excluded.DisplaySettingsJson,
+                    ColumnConfigsJson = excluded.ColumnConfigsJson, DefaultOrderJson = excluded.DefaultOrderJson,
+                    AiGenerated = excluded.AiGenerated, EngineVersion = excluded.EngineVersion, GroupName = excluded.GroupName,
+                    LastModifiedUtc = CURRENT_TIMESTAMP;";
 
             using var cmd = connection.CreateCommand();
             cmd.CommandText = sql;
@@ -1605,7 +1613,7 @@ ORDER BY PeriodYear, PeriodMonth;";
         [HttpGet]
         public IActionResult CreateSavedReportsTable()
         {
-            const string connectionString = "Data Source=PeltaVel.db;";
+            string connectionString = $"Data Source={new PathManager().GetSavedReportsDatabasePath()};";
 
             using var conn = new SqliteConnection(connectionString);
             conn.Open();
@@ -1720,8 +1728,9 @@ ORDER BY PeriodYear, PeriodMonth;";
         [HttpGet]
         public async Task<IActionResult> ForceUpdateConnectionStrings()
         {
-            string realProvider = "SQLServer";
-            string realConnectionString = "Server=YourServer;Database=YourDB;Integrated Security=True;";
+            // Reports without connection data get the shipped SQLite demo, a database that exists.
+            string realProvider = "SQLite";
+            string realConnectionString = $"Data Source={_demoDatabaseInitializer.EnsureDemoDatabaseExists()};";
 
             // === Use PathManager ===
             var pathManager = new PathManager();
@@ -1897,7 +1906,7 @@ ORDER BY PeriodYear, PeriodMonth;";
             return result.ToList();
         }
 
-        private string AddDateRangeFilter(string originalSql, string dateColumn, bool enableDateRange)
+        private string AddDateRangeFilter(string originalSql, string dateColumn, bool enableDateRange, string providerName)
         {
             if (!enableDateRange || string.IsNullOrWhiteSpace(dateColumn) || string.IsNullOrWhiteSpace(originalSql))
             {
@@ -1919,11 +1928,14 @@ ORDER BY PeriodYear, PeriodMonth;";
             else if (havingIndex >= 0) insertPos = havingIndex;
             else if (orderByIndex >= 0) insertPos = orderByIndex;
 
-            string rangeCondition = $"[{dateColumn.Replace("]", "]]")}] BETWEEN @StartDate AND @EndDate";
+            string rangeCondition = $"{QuoteIdentifier(dateColumn, providerName)} BETWEEN @StartDate AND @EndDate";
 
             if (whereIndex >= 0)
             {
-                sql = sql.Insert(insertPos, rangeCondition + " AND ");
+                // The existing condition is wrapped in parentheses, so an OR in it cannot bypass
+                // the date range.
+                int whereEnd = new[] { groupByIndex, havingIndex, orderByIndex }.Where(i => i > whereIndex).DefaultIfEmpty(sql.Length).Min();
+                sql = sql.Insert(whereEnd, ")").Insert(insertPos, rangeCondition + " AND (");
             }
             else
             {
@@ -1935,14 +1947,14 @@ ORDER BY PeriodYear, PeriodMonth;";
 
 
         [HttpPost]
-        public IActionResult UpdateSqlWithDateRange(string sqlText, string dateColumn, bool enableDateRange, string? currentSavedReportId)
+        public IActionResult UpdateSqlWithDateRange(string sqlText, string dateColumn, bool enableDateRange, string? currentSavedReportId, string providerName)
         {
             if (string.IsNullOrWhiteSpace(sqlText))
             {
                 return Json(new { success = false, message = "No SQL provided" });
             }
 
-            string updatedSql = this.AddDateRangeFilter(sqlText, dateColumn, enableDateRange);
+            string updatedSql = this.AddDateRangeFilter(sqlText, dateColumn, enableDateRange, providerName);
 
             return Json(new
             {

@@ -228,7 +228,6 @@ public class BuildReportsController : Controller
                     groupName = reader["GroupName"]?.ToString() ?? string.Empty,
                     originalKey = reader["OriginalKey"]?.ToString() ?? string.Empty,
                     providerName = reader["ProviderName"]?.ToString() ?? string.Empty,
-                    connectionString = reader["ConnectionString"]?.ToString() ?? string.Empty,
                     lastModifiedUtc = reader["LastModifiedUtc"]?.ToString() ?? string.Empty
                 });
             }

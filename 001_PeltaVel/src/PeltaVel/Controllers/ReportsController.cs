@@ -908,7 +908,9 @@ ORDER BY column_ordinal;";
             if (!usedReportNames.Add(reportName))
             {
                 reportName = baseName + "_" + table.SchemaName;
-                usedReportNames.Add(reportName);
+                // A third report on the same name gets a number, as the schema suffix is taken too.
+                for (int number = 2; !usedReportNames.Add(reportName); number++)
+                    reportName = baseName + "_" + table.SchemaName + "_" + number;
             }
 
             return reportName;
@@ -1022,7 +1024,7 @@ ORDER BY column_ordinal;";
 
             if (!value.Contains("TrustServerCertificate=", StringComparison.OrdinalIgnoreCase))
             {
-                value = value.TrimEnd(';') + ";TrustServerCertificate=True;";
+                value = value.TrimEnd(';') + ";TrustServerCertificate=False;";
             }
 
             if (!value.Contains("MultipleActiveResultSets=", StringComparison.OrdinalIgnoreCase))
@@ -1567,14 +1569,22 @@ ORDER BY column_ordinal;";
 
             using var cmd = connection.CreateCommand();
             cmd.CommandText = @"
-                INSERT OR REPLACE INTO SavedReports
+                INSERT INTO SavedReports
                 (Id, Name, Description, ReportOpportunityId, OriginalKey, SqlText, ProviderName,
                  ConnectionString, ParametersJson, IsParameterized, DisplaySettingsJson,
                  ColumnConfigsJson, DefaultOrderJson, AiGenerated, EngineVersion, GroupName)
                 VALUES
                 (@Id, @Name, @Description, @ReportOpportunityId, @OriginalKey, @SqlText, @ProviderName,
                  @ConnectionString, @ParametersJson, @IsParameterized, @DisplaySettingsJson,
-                 @ColumnConfigsJson, @DefaultOrderJson, @AiGenerated, @EngineVersion, @GroupName);";
+                 @ColumnConfigsJson, @DefaultOrderJson, @AiGenerated, @EngineVersion, @GroupName)
+                ON CONFLICT(Id) DO UPDATE SET
+                    Name = excluded.Name, Description = excluded.Description, ReportOpportunityId = excluded.ReportOpportunityId,
+                    OriginalKey = excluded.OriginalKey, SqlText = excluded.SqlText, ProviderName = excluded.ProviderName,
+                    ConnectionString = excluded.ConnectionString, ParametersJson = excluded.ParametersJson,
+                    IsParameterized = excluded.IsParameterized, DisplaySettingsJson = excluded.DisplaySettingsJson,
+                    ColumnConfigsJson = excluded.ColumnConfigsJson, DefaultOrderJson = excluded.DefaultOrderJson,
+                    AiGenerated = excluded.AiGenerated, EngineVersion = excluded.EngineVersion, GroupName = excluded.GroupName,
+                    LastModifiedUtc = CURRENT_TIMESTAMP;";
 
             // Ids are stored in the form SavedReportsController looks them up by.
             savedReport.Id = SavedReportsController.NormalizeReportId(savedReport.Id) ?? Guid.NewGuid().ToString("N");
@@ -1723,7 +1733,7 @@ ORDER BY column_ordinal;";
         [HttpGet]
         public IActionResult CreateSavedReportsTable()
         {
-            string connectionString = "Data Source=PeltaVel.db;";
+            string connectionString = $"Data Source={new PathManager().GetSavedReportsDatabasePath()};";
 
             using (var connection = new SqliteConnection(connectionString))
             {
@@ -1844,8 +1854,9 @@ ORDER BY column_ordinal;";
         [HttpGet]
         public async Task<IActionResult> ForceUpdateConnectionStrings()
         {
-            string realProvider = "SQLServer";
-            string realConnectionString = "Server=YourServer;Database=YourDB;Integrated Security=True;";
+            // Reports without connection data get the shipped SQLite demo, a database that exists.
+            string realProvider = "SQLite";
+            string realConnectionString = $"Data Source={_demoDatabaseInitializer.EnsureDemoDatabaseExists()};";
 
             PathManager pathManager = new PathManager();
             var savedReportsDb = pathManager.GetSavedReportsDatabasePath();
@@ -2017,7 +2028,7 @@ ORDER BY column_ordinal;";
             return zDateColumns.ToList();
         }
 
-        private string AddDateRangeFilter(string originalSql, string dateColumn, bool enableDateRange)
+        private string AddDateRangeFilter(string originalSql, string dateColumn, bool enableDateRange, string providerName)
         {
             if (!enableDateRange || string.IsNullOrWhiteSpace(dateColumn) || string.IsNullOrWhiteSpace(originalSql))
             {
@@ -2051,12 +2062,15 @@ ORDER BY column_ordinal;";
                 insertPosition = orderByIndex;
             }
 
-            string qualifiedColumn = "[" + dateColumn + "]";
+            string qualifiedColumn = QuoteIdentifier(providerName, dateColumn);
             string dateFilter = qualifiedColumn + " BETWEEN @StartDate AND @EndDate";
 
             if (whereIndex >= 0)
             {
-                sql = sql.Insert(insertPosition, dateFilter + " AND ");
+                // The existing condition is wrapped in parentheses, so an OR in it cannot bypass
+                // the date range.
+                int whereEnd = new[] { groupByIndex, havingIndex, orderByIndex }.Where(i => i > whereIndex).DefaultIfEmpty(sql.Length).Min();
+                sql = sql.Insert(whereEnd, ")").Insert(insertPosition, dateFilter + " AND (");
             }
             else
             {
@@ -2071,14 +2085,15 @@ ORDER BY column_ordinal;";
             string sqlText,
             string dateColumn,
             bool enableDateRange,
-            string currentSavedReportId)
+            string currentSavedReportId,
+            string providerName)
         {
             if (string.IsNullOrWhiteSpace(sqlText))
             {
                 return Json(new { success = false, message = "No SQL provided" });
             }
 
-            string finalSql = AddDateRangeFilter(sqlText, dateColumn, enableDateRange);
+            string finalSql = AddDateRangeFilter(sqlText, dateColumn, enableDateRange, providerName);
 
             return Json(new
             {

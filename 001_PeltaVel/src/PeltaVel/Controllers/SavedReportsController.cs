@@ -104,7 +104,6 @@ namespace PeltaVel.Controllers
                     groupName = reader["GroupName"]?.ToString() ?? string.Empty,
                     originalKey = reader["OriginalKey"]?.ToString() ?? string.Empty,
                     providerName = reader["ProviderName"]?.ToString() ?? string.Empty,
-                    connectionString = reader["ConnectionString"]?.ToString() ?? string.Empty,
                     lastModifiedUtc = reader["LastModifiedUtc"]?.ToString() ?? string.Empty
                 });
             }
@@ -156,15 +155,16 @@ namespace PeltaVel.Controllers
                 return BadRequest(new { success = false, message = "Reports Name is required." });
             }
 
-            // STRICT CHECK: Ensure no duplicate names within the same group (Reports Name)
-            if (ReportNameExistsInGroup(resolvedReportsName, request.Name))
-            {
-                return BadRequest(new { success = false, message = $"A report named '{request.Name}' already exists in group '{resolvedReportsName}'. Please use a unique name." });
-            }
-
             var reportName = string.IsNullOrWhiteSpace(request.Name)
                 ? "Untitled Report"
                 : request.Name;
+
+            // STRICT CHECK: Ensure no duplicate names within the same group (Reports Name), with
+            // an empty name checked as the name it is saved under
+            if (ReportNameExistsInGroup(resolvedReportsName, reportName))
+            {
+                return BadRequest(new { success = false, message = $"A report named '{reportName}' already exists in group '{resolvedReportsName}'. Please use a unique name." });
+            }
 
             var defaultHeaderConfig = new
             {
@@ -268,14 +268,22 @@ namespace PeltaVel.Controllers
 
             using var cmd = connection.CreateCommand();
             cmd.CommandText = @"
-        INSERT OR REPLACE INTO SavedReports
+        INSERT INTO SavedReports
         (Id, Name, Description, ReportOpportunityId, OriginalKey, SqlText, ProviderName,
          ConnectionString, ParametersJson, IsParameterized, DisplaySettingsJson,
          ColumnConfigsJson, DefaultOrderJson, AiGenerated, EngineVersion, GroupName)
         VALUES
         (@Id, @Name, @Description, @ReportOpportunityId, @OriginalKey, @SqlText, @ProviderName,
          @ConnectionString, @ParametersJson, @IsParameterized, @DisplaySettingsJson,
-         @ColumnConfigsJson, @DefaultOrderJson, @AiGenerated, @EngineVersion, @GroupName);";
+         @ColumnConfigsJson, @DefaultOrderJson, @AiGenerated, @EngineVersion, @GroupName)
+        ON CONFLICT(Id) DO UPDATE SET
+            Name = excluded.Name, Description = excluded.Description, ReportOpportunityId = excluded.ReportOpportunityId,
+            OriginalKey = excluded.OriginalKey, SqlText = excluded.SqlText, ProviderName = excluded.ProviderName,
+            ConnectionString = excluded.ConnectionString, ParametersJson = excluded.ParametersJson,
+            IsParameterized = excluded.IsParameterized, DisplaySettingsJson = excluded.DisplaySettingsJson,
+            ColumnConfigsJson = excluded.ColumnConfigsJson, DefaultOrderJson = excluded.DefaultOrderJson,
+            AiGenerated = excluded.AiGenerated, EngineVersion = excluded.EngineVersion, GroupName = excluded.GroupName,
+            LastModifiedUtc = CURRENT_TIMESTAMP;";
 
             cmd.Parameters.AddWithValue("@Id", normalizedId);
             cmd.Parameters.AddWithValue("@Name", reportName);
@@ -608,7 +616,7 @@ namespace PeltaVel.Controllers
         {
             var normalized = (connectionString ?? string.Empty).Trim();
 
-            // For Microsoft.Data.SqlClient, ensure encryption / certificate compatibility
+            // For Microsoft.Data.SqlClient, ensure encryption and certificate validation
             if (!normalized.Contains("Encrypt=", StringComparison.OrdinalIgnoreCase))
             {
                 normalized = normalized.TrimEnd(';') + ";Encrypt=True;";
@@ -617,7 +625,7 @@ namespace PeltaVel.Controllers
             if (!normalized.Contains("TrustServerCertificate=", StringComparison.OrdinalIgnoreCase)
                 && !normalized.Contains("Trust Server Certificate=", StringComparison.OrdinalIgnoreCase))
             {
-                normalized = normalized.TrimEnd(';') + ";TrustServerCertificate=True;";
+                normalized = normalized.TrimEnd(';') + ";TrustServerCertificate=False;";
             }
 
             return normalized;

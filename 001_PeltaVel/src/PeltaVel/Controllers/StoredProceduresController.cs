@@ -145,12 +145,12 @@ namespace PeltaVel.Controllers
                 cs = cs.TrimEnd(';') + ";Encrypt=True;";
             }
 
-            // Only add TrustServerCertificate=True if they didn't specify it themselves.
+            // Only add TrustServerCertificate=False if they didn't specify it themselves.
             // Using "Contains" handles both "TrustServerCertificate=" and "Trust Server Certificate="
             if (!cs.Contains("TrustServerCertificate=", StringComparison.OrdinalIgnoreCase) &&
                 !cs.Contains("Trust Server Certificate=", StringComparison.OrdinalIgnoreCase))
             {
-                cs = cs.TrimEnd(';') + ";TrustServerCertificate=True;";
+                cs = cs.TrimEnd(';') + ";TrustServerCertificate=False;";
             }
 
             return cs;
@@ -184,10 +184,12 @@ namespace PeltaVel.Controllers
             await using var conn = new NpgsqlConnection(connStr);
             await conn.OpenAsync();
 
+            // An overloaded name lists once per overload, so the text holds every overload's
+            // definition.
             await using var cmd = new NpgsqlCommand(@"
-                SELECT pg_get_functiondef((SELECT p.oid FROM pg_proc p 
+                SELECT string_agg(pg_get_functiondef(p.oid), E'\n' ORDER BY p.oid) FROM pg_proc p 
                     JOIN pg_namespace n ON p.pronamespace = n.oid 
-                    WHERE n.nspname || '.' || p.proname = @name));", conn);
+                    WHERE n.nspname || '.' || p.proname = @name;", conn);
 
             cmd.Parameters.AddWithValue("@name", procName);
 
@@ -230,7 +232,8 @@ namespace PeltaVel.Controllers
             await using var reader = await cmd.ExecuteReaderAsync();
             if (await reader.ReadAsync())
             {
-                return reader.GetString("Create Procedure");
+                // Without rights on the routine the server returns no definition.
+                return reader["Create Procedure"] as string;
             }
             return null;
         }
@@ -247,7 +250,7 @@ namespace PeltaVel.Controllers
                 FROM all_objects
                 WHERE object_type IN ('PROCEDURE', 'FUNCTION', 'PACKAGE')
                 AND owner = USER
-                ORDER BY owner, object_name;", conn);
+                ORDER BY owner, object_name", conn);
 
             await using var reader = await cmd.ExecuteReaderAsync();
             while (await reader.ReadAsync())
@@ -263,8 +266,11 @@ namespace PeltaVel.Controllers
             await using var conn = new OracleConnection(connStr);
             await conn.OpenAsync();
 
+            // The listed object may be a procedure, a function or a package, so its own type is
+            // passed on.
             await using var cmd = new OracleCommand(@"
-                SELECT DBMS_METADATA.GET_DDL('PROCEDURE', :name) FROM DUAL", conn);
+                SELECT DBMS_METADATA.GET_DDL(object_type, object_name) FROM all_objects
+                WHERE owner = USER AND object_name = :name AND object_type IN ('PROCEDURE', 'FUNCTION', 'PACKAGE')", conn);
 
             cmd.Parameters.Add(new OracleParameter("name", procName.Split('.').Last()));
 

@@ -204,9 +204,9 @@ namespace PeltaVel.DataAccess
         /// <summary>
         /// Rebuilds the table in one transaction: rename the old table, create the new one, copy
         /// the rows, drop the old table. If any statement fails, disposing the uncommitted
-        /// transaction rolls back the whole rebuild. The new table has fewer columns than
-        /// CreateSavedReportsTable, and the copy reads a Parameters column, so the old table must
-        /// have that column.
+        /// transaction rolls back the whole rebuild. The new table has the columns of
+        /// CreateSavedReportsTable, and the copy reads the old Parameters column into
+        /// ParametersJson, so the old table must have that column.
         /// </summary>
         private static void MigrateSavedReportsTableToGuidTextPrimaryKey(SqliteConnection connection)
         {
@@ -221,14 +221,24 @@ namespace PeltaVel.DataAccess
                 CREATE TABLE SavedReports (
                     Id TEXT NOT NULL PRIMARY KEY,
                     Name TEXT NOT NULL,
+                    Description TEXT,
+                    ReportOpportunityId TEXT,
                     OriginalKey TEXT,
                     SqlText TEXT NOT NULL,
                     ProviderName TEXT,
-                    Parameters TEXT,
+                    ConnectionString TEXT,
+                    ParametersJson TEXT,
                     IsParameterized INTEGER NOT NULL DEFAULT 0,
+                    DisplaySettingsJson TEXT,
+                    ColumnConfigsJson TEXT,
+                    DefaultOrderJson TEXT,
+                    AiGenerated INTEGER NOT NULL DEFAULT 0,
+                    EngineVersion TEXT DEFAULT '1.0.0',
                     CreatedUtc TEXT NOT NULL DEFAULT CURRENT_TIMESTAMP,
                     LastModifiedUtc TEXT NOT NULL DEFAULT CURRENT_TIMESTAMP,
-                    ConnectionString TEXT,
+                    LastExecutedUtc TEXT,
+                    ExecutionCount INTEGER NOT NULL DEFAULT 0,
+                    CreatedBy TEXT,
                     GroupName TEXT
                 );
 
@@ -239,7 +249,7 @@ namespace PeltaVel.DataAccess
                     OriginalKey,
                     SqlText,
                     ProviderName,
-                    Parameters,
+                    ParametersJson,
                     IsParameterized,
                     CreatedUtc,
                     LastModifiedUtc,

@@ -42,8 +42,8 @@ namespace PeltaVel.DataAccess
         /// </summary>
         public void ResetDemoDatabase()
         {
-            // A failed delete is swallowed, so the old file may remain and the deploy below then
-            // simply keeps it. Pooled connections would still hold the deleted file.
+            // A failed delete or deploy is passed on to the caller, so a reset never looks done
+            // while the old file remains. Pooled connections would still hold the deleted file.
             SqliteConnection.ClearAllPools();
             if (File.Exists(_demoDbPath))
             {
@@ -54,6 +54,7 @@ namespace PeltaVel.DataAccess
                 catch (Exception)
                 {
                     if (System.Diagnostics.Debugger.IsAttached) System.Diagnostics.Debugger.Break();
+                    throw;
                 }
             }
 
@@ -64,6 +65,7 @@ namespace PeltaVel.DataAccess
             catch (Exception)
             {
                 if (System.Diagnostics.Debugger.IsAttached) System.Diagnostics.Debugger.Break();
+                throw;
             }
         }
     }

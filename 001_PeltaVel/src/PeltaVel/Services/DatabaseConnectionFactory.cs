@@ -50,12 +50,12 @@ namespace PeltaVel.Services
                 normalized = normalized.TrimEnd(';') + ";Encrypt=True;";
             }
 
-            // Keep local/dev certificates usable when the server cert chain is self-signed.
-            // Callers can still override these keys explicitly.
+            // The server certificate is validated unless the caller sets the trust option itself,
+            // as a self-signed local server needs.
             if (!normalized.Contains("TrustServerCertificate=", StringComparison.OrdinalIgnoreCase) &&
                 !normalized.Contains("Trust Server Certificate=", StringComparison.OrdinalIgnoreCase))
             {
-                normalized = normalized.TrimEnd(';') + ";TrustServerCertificate=True;";
+                normalized = normalized.TrimEnd(';') + ";TrustServerCertificate=False;";
             }
 
             return normalized;

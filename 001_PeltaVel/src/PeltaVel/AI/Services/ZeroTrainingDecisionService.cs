@@ -33,9 +33,8 @@ public class ZeroTrainingDecisionService
 
             if (item.Joins is not null && item.Joins.Count > 0)
             {
-                // Joins multiply by 0.42 with foreign keys or 0.28 without, so joined items drop
-                // before the additions.
-                score *= rules["HasForeignKeys"] * rules["JoinBonus"];
+                // Joins add 0.42 with foreign keys or 0.28 without.
+                score += rules["HasForeignKeys"] * rules["JoinBonus"];
             }
 
             // Example: 0.6 with 2 metrics and 1 dimension gives 0.6 + 0.8 + 0.3 = 1.7.
@@ -46,8 +45,9 @@ public class ZeroTrainingDecisionService
             if (item.Metrics?.Any(m => m.Name.ToLowerInvariant().Contains("revenue") || m.Name.ToLowerInvariant().Contains("profit") || m.Name.ToLowerInvariant().Contains("amount")) == true)
                 score += rules["MoneyColumnBonus"];
 
-            // Clamp keeps scores in 0.1 to 0.99, so high scores tie at 0.99.
-            item.OverallPriorityScore = Math.Min(0.99m, Math.Max(0.1m, score));
+            // The score is squashed below 1 before the clamp keeps it in 0.1 to 0.99, so a higher
+            // score still ranks higher.
+            item.OverallPriorityScore = Math.Min(0.99m, Math.Max(0.1m, score / (1 + score)));
             item.WhySuggested ??= new List<string>();
             item.WhySuggested.Add("Zero-Training AI™ decision: optimized under business constraints");
 

@@ -635,10 +635,13 @@ Return ONLY the JSON array. No explanations, no markdown.
             var parentTableSingular = Singularize(NormalizeIdentifierName(parentTable.TableName));
             var parentTableName = NormalizeIdentifierName(parentTable.TableName);
 
-            // Primary-key columns are tried first, then by ordinal position, so when several
-            // parent columns match, the key wins.
+            // Only the parent's own key columns, or its primary identifier, can be matched, so a
+            // sibling's non-key ID column never becomes a join target. Primary-key columns are
+            // tried first, then by ordinal position, so when several parent columns match, the key
+            // wins.
+            var parentPrimaryIdentifier = GetPrimaryIdentifierColumn(parentTable);
             var parentIdentifierCandidates = parentTable.Columns
-                .Where(IsIdLikeColumn)
+                .Where(c => IsIdLikeColumn(c) && (c.IsPrimaryKey || c == parentPrimaryIdentifier))
                 .OrderByDescending(c => c.IsPrimaryKey)
                 .ThenBy(c => c.OrdinalPosition)
                 .ToList();

@@ -40,10 +40,12 @@ public class AiReportPostgreSQLGenerator : IReportSqlGenerator
         var schemaSummary = BuildSchemaSummary(reportOpportunity);
         var reportRequest = BuildReportRequest(reportOpportunity);
 
-        // Get friendly aliases from the alias service
-        var friendlyColumnAliases = await GetFriendlyColumnAliases(reportOpportunity);
+        try
+        {
+            // Get friendly aliases from the alias service; a failure here falls back too
+            var friendlyColumnAliases = await GetFriendlyColumnAliases(reportOpportunity);
 
-        var prompt = $@"You are an expert PostgreSQL SQL developer for business reporting apps.
+            var prompt = $@"You are an expert PostgreSQL SQL developer for business reporting apps.
 Database provider: PostgreSQL
 
 === DATABASE SCHEMA ===
@@ -77,8 +79,6 @@ Database provider: PostgreSQL
 
 Generate the SQL now:";
 
-        try
-        {
             // The 512 passed with the prompt bounds the completion; a longer query may come back
             // cut off and is returned as it is.
             var response = await _llmService.CompleteAsync(prompt, 512);
@@ -99,11 +99,11 @@ Generate the SQL now:";
             generatedSql = generatedSql.Trim();
 
             // Safety: remove any LIMIT the AI might have added despite instructions
-            if (generatedSql.Contains(" LIMIT ", StringComparison.OrdinalIgnoreCase))
+            if (Regex.IsMatch(generatedSql, @"\bLIMIT\b", RegexOptions.IgnoreCase))
             {
-                // Removes only "LIMIT n" with a literal count; an OFFSET or a parameter after
-                // LIMIT is left in place.
-                generatedSql = Regex.Replace(generatedSql, @"\bLIMIT\b\s+\d+", "", RegexOptions.IgnoreCase);
+                // Removes "LIMIT n" with a literal count, together with an "OFFSET n" or ", n"
+                // after it; a parameter after LIMIT is left in place.
+                generatedSql = Regex.Replace(generatedSql, @"\bLIMIT\b\s+\d+(\s+OFFSET\s+\d+|\s*,\s*\d+)?", "", RegexOptions.IgnoreCase);
             }
 
             Console.WriteLine("=== GENERATED POSTGRESQL SQL ===\n" + generatedSql);
@@ -205,14 +205,14 @@ Generate the SQL now:";
             return true;
 
         // Block IDs and anything that looks like an identifier
-        if (normalized.EndsWith("id") || normalized == "id" || normalized.Contains("identifier"))
+        if ((normalized.EndsWith("id") && !normalized.EndsWith("paid")) || normalized == "id" || normalized.Contains("identifier"))
             return false;
 
         // Block dates, times, and anything temporal
         if (normalized.Contains("date") || normalized.Contains("time") || normalized.Contains("timestamp") ||
             normalized.Contains("created") || normalized.Contains("modified") || normalized.Contains("updated") ||
             normalized.Contains("birth") || normalized.Contains("hire") || normalized.Contains("start") ||
-            normalized.Contains("end") || normalized.Contains("due") || normalized.Contains("ship") ||
+            normalized.StartsWith("end") || normalized.Contains("due") || normalized.Contains("ship") ||
             normalized.Contains("delivery") || normalized.Contains("expiry") || normalized.Contains("valid"))
             return false;
 
@@ -223,6 +223,7 @@ Generate the SQL now:";
 
         // Only allow actual numeric business metrics
         return dataType.Contains("decimal") || dataType.Contains("numeric") || dataType.Contains("money") ||
-               dataType.Contains("real") || dataType.Contains("float") || dataType.Contains("double");
+               dataType.Contains("real") || dataType.Contains("float") || dataType.Contains("double") ||
+               dataType.Contains("int");
     }
 }

@@ -41,13 +41,16 @@ namespace PeltaVel.Reporting.Services
 
             var schemaSummary = BuildSchemaSummary(reportOpportunity);
             var reportRequest = BuildReportRequest(reportOpportunity);
-            // Awaited before the try block, so an exception from the alias service reaches the
-            // caller instead of falling back.
-            var friendlyAliases = await GetFriendlyColumnAliases(reportOpportunity);
 
-            // Raw string literal: the interpolated schema, request and alias blocks are inserted
-            // verbatim, one alias per line as "physical → friendly".
-            var prompt = $"""
+            try
+            {
+                // Awaited inside the try block, so an exception from the alias service, or a null
+                // answer, falls back like any other failure.
+                var friendlyAliases = await GetFriendlyColumnAliases(reportOpportunity);
+
+                // Raw string literal: the interpolated schema, request and alias blocks are
+                // inserted verbatim, one alias per line as "physical → friendly".
+                var prompt = $"""
 You are an expert SQL Server T-SQL developer specialized in business intelligence and reporting.
 
 Database provider: SQLServer (Microsoft SQL Server)
@@ -83,8 +86,6 @@ Database provider: SQLServer (Microsoft SQL Server)
 Generate the SQL now:
 """;
 
-            try
-            {
                 var result = await _llmService.CompleteAsync(prompt, maxOutputTokens: 1024);
 
                 // Models often wrap output in markdown fences despite the prompt. A leading
@@ -243,17 +244,17 @@ Generate the SQL now:
             if (normalizedColumn == "*" || normalizedColumn == "recordcount")
                 return true;
 
-            // Suffix test rejects any name ending in "id", so "paid" or "void" columns are
+            // Suffix test rejects any name ending in "id" but "paid", so "void" columns are
             // rejected too.
-            if (normalizedColumn.EndsWith("id") || normalizedColumn == "id" || normalizedColumn.Contains("identifier"))
+            if ((normalizedColumn.EndsWith("id") && !normalizedColumn.EndsWith("paid")) || normalizedColumn == "id" || normalizedColumn.Contains("identifier"))
                 return false;
 
-            // Substring tests are broad: "end" also matches "spending" or "vendor", and "time"
-            // matches "overtime", so such amount columns are rejected.
+            // Substring tests are broad: "time" matches "overtime", so such amount columns are
+            // rejected. "end" counts only at the start, so "spend" and "dividend" pass.
             if (normalizedColumn.Contains("date") || normalizedColumn.Contains("time") || normalizedColumn.Contains("timestamp") ||
                 normalizedColumn.Contains("created") || normalizedColumn.Contains("modified") || normalizedColumn.Contains("updated") ||
                 normalizedColumn.Contains("birth") || normalizedColumn.Contains("hire") || normalizedColumn.Contains("start") ||
-                normalizedColumn.Contains("end") || normalizedColumn.Contains("due") || normalizedColumn.Contains("ship") ||
+                normalizedColumn.StartsWith("end") || normalizedColumn.Contains("due") || normalizedColumn.Contains("ship") ||
                 normalizedColumn.Contains("delivery") || normalizedColumn.Contains("expiry") || normalizedColumn.Contains("expiration") ||
                 normalizedColumn.Contains("valid") || normalizedColumn.Contains("posted"))
             {
@@ -263,9 +264,9 @@ Generate the SQL now:
             if (dataType.Contains("date") || dataType.Contains("time") || dataType.Contains("timestamp") || dataType.Contains("datetime") || dataType.Contains("interval"))
                 return false;
 
-            // Must positively match a decimal or floating type; integers and an empty or missing
-            // DataType are rejected, so integer quantity columns never pass.
-            return dataType.Contains("decimal") || dataType.Contains("numeric") || dataType.Contains("money") || dataType.Contains("real") || dataType.Contains("float") || dataType.Contains("double");
+            // Must positively match a decimal, floating or integer type; an empty or missing
+            // DataType is rejected.
+            return dataType.Contains("decimal") || dataType.Contains("numeric") || dataType.Contains("money") || dataType.Contains("real") || dataType.Contains("float") || dataType.Contains("double") || dataType.Contains("int");
         }
     }
 }

@@ -46,10 +46,12 @@ public class AiReportSqliteGenerator : IReportSqlGenerator
         var schemaSummary = BuildSchemaSummary(reportOpportunity);
         var reportRequest = BuildReportRequest(reportOpportunity);
 
-        // Get friendly aliases from the alias service
-        var friendlyColumnAliases = await GetFriendlyColumnAliases(reportOpportunity);
+        try
+        {
+            // Get friendly aliases from the alias service; a failure here falls back too
+            var friendlyColumnAliases = await GetFriendlyColumnAliases(reportOpportunity);
 
-        var prompt = $@"You are an expert SQLite SQL developer for business reporting apps.
+            var prompt = $@"You are an expert SQLite SQL developer for business reporting apps.
 Database provider: SQLite
 
 === DATABASE SCHEMA ===
@@ -81,8 +83,6 @@ Database provider: SQLite
 
 Generate the SQL now:";
 
-        try
-        {
             // The 512 passed with the prompt bounds the completion; a longer query may come back
             // cut off and is returned as it is.
             var response = await _llmService.CompleteAsync(prompt, 512);
@@ -96,10 +96,12 @@ Generate the SQL now:";
             // two.
             generatedSql = generatedSql.Replace("-- Report:", "-- Report: ").Trim();
 
-            // Remove any duplicate comments (keep only the first)
+            // Remove any duplicate comment lines (keep only the first); the SQL around them stays
             while (generatedSql.Contains("\n-- ") && generatedSql.IndexOf("\n-- ") != generatedSql.LastIndexOf("\n-- "))
             {
-                generatedSql = generatedSql.Substring(0, generatedSql.LastIndexOf("\n-- "));
+                int commentStart = generatedSql.LastIndexOf("\n-- ");
+                int commentEnd = generatedSql.IndexOf('\n', commentStart + 1);
+                generatedSql = generatedSql.Remove(commentStart, (commentEnd < 0 ? generatedSql.Length : commentEnd) - commentStart);
             }
 
             // Force consistent spacing
@@ -109,11 +111,11 @@ Generate the SQL now:";
             generatedSql = generatedSql.Replace("SUM(", "SUM (").Replace("AVG(", "AVG (").Replace("MIN(", "MIN (").Replace("MAX(", "MAX (");
 
             // Safety: remove any LIMIT the AI might have added despite instructions
-            if (generatedSql.Contains(" LIMIT ", StringComparison.OrdinalIgnoreCase))
+            if (Regex.IsMatch(generatedSql, @"\bLIMIT\b", RegexOptions.IgnoreCase))
             {
-                // Removes only "LIMIT n" with a literal count; an OFFSET or a parameter after
-                // LIMIT is left in place.
-                generatedSql = Regex.Replace(generatedSql, @"\bLIMIT\b\s+\d+", "", RegexOptions.IgnoreCase);
+                // Removes "LIMIT n" with a literal count, together with an "OFFSET n" or ", n"
+                // after it; a parameter after LIMIT is left in place.
+                generatedSql = Regex.Replace(generatedSql, @"\bLIMIT\b\s+\d+(\s+OFFSET\s+\d+|\s*,\s*\d+)?", "", RegexOptions.IgnoreCase);
             }
 
             // Final cleanup
@@ -212,14 +214,14 @@ Generate the SQL now:";
         if (normalized == "*" || normalized == "recordcount") return true;
 
         // Block IDs
-        if (normalized.EndsWith("id") || normalized == "id" || normalized.Contains("identifier"))
+        if ((normalized.EndsWith("id") && !normalized.EndsWith("paid")) || normalized == "id" || normalized.Contains("identifier"))
             return false;
 
         // Block dates/times
         if (normalized.Contains("date") || normalized.Contains("time") || normalized.Contains("timestamp") ||
             normalized.Contains("created") || normalized.Contains("modified") || normalized.Contains("updated") ||
             normalized.Contains("birth") || normalized.Contains("hire") || normalized.Contains("start") ||
-            normalized.Contains("end") || normalized.Contains("due") || normalized.Contains("ship") ||
+            normalized.StartsWith("end") || normalized.Contains("due") || normalized.Contains("ship") ||
             normalized.Contains("delivery") || normalized.Contains("expiry") || normalized.Contains("expiration") ||
             normalized.Contains("valid") || normalized.Contains("posted"))
             return false;
@@ -229,9 +231,9 @@ Generate the SQL now:";
             dataType.Contains("datetime") || dataType.Contains("interval"))
             return false;
 
-        // An integer type such as "integer" matches none of these, so integer quantities are never
-        // kept; an empty type is also rejected.
+        // Decimal, floating and integer types are kept; an empty type is rejected.
         return dataType.Contains("decimal") || dataType.Contains("numeric") || dataType.Contains("money") ||
-               dataType.Contains("real") || dataType.Contains("float") || dataType.Contains("double");
+               dataType.Contains("real") || dataType.Contains("float") || dataType.Contains("double") ||
+               dataType.Contains("int");
     }
 }

@@ -36,13 +36,13 @@ namespace PeltaVel.Reporting.Services
             var sb = new StringBuilder();
 
             // The header is skipped when Columns is empty, but rows are still written from Columns
-            // below, so rows with no columns become blank lines.
+            // below, so rows with no columns become blank lines; with no Columns at all, no row is.
             if (result.Columns != null && result.Columns.Count > 0)
             {
                 sb.AppendLine(string.Join(",", result.Columns.Select(EscapeCsv)));
             }
 
-            if (result.Rows != null)
+            if (result.Rows != null && result.Columns != null)
             {
                 foreach (var row in result.Rows)
                 {
@@ -100,7 +100,7 @@ namespace PeltaVel.Reporting.Services
                 sb.AppendLine(string.Join(" | ", result.Columns));
             }
 
-            if (result.Rows != null)
+            if (result.Rows != null && result.Columns != null)
             {
                 foreach (var row in result.Rows)
                 {

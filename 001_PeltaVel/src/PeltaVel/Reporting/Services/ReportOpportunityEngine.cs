@@ -382,12 +382,9 @@ public class ReportOpportunityEngine : IReportOpportunityEngine
         });
 
         // Several relationships to the same parent table reuse one table entry and alias. Each
-        // relationship still adds its own join.
+        // relationship still adds its own join. A self-reference gets its own entry and alias.
         int joinNumber = 2;
-        var joinedTables = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        {
-            $"{childTable.SchemaName}.{childTable.TableName}"
-        };
+        var joinedTables = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var relationship in relationships)
         {
@@ -428,9 +425,12 @@ public class ReportOpportunityEngine : IReportOpportunityEngine
         // in different tables stays distinct. For example, OrderID becomes "Orders Order ID".
         opportunity.Columns.AddRange(BuildColumnUsages(childTable, prefixAliasWithTableName: true));
 
-        // This set is separate from joinedTables, which already holds the child table. Here it
-        // only keeps any parent's columns from being added twice.
-        var joinedTableKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        // This set is separate from joinedTables. It holds the child table, whose columns are
+        // already added, and keeps any parent's columns from being added twice.
+        var joinedTableKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            $"{childTable.SchemaName}.{childTable.TableName}"
+        };
 
         foreach (var relationship in relationships)
         {

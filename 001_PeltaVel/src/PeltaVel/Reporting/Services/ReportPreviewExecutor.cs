@@ -125,9 +125,9 @@ public partial class ReportPreviewExecutor : IReportPreviewExecutor
         await using var reader = await command.ExecuteReaderAsync();
 
         ReadColumns(reader, result);
-        // With server paging the database already limits the rows. Without it, the request's
-        // RowLimit caps the reading here.
-        await ReadRowsAsync(reader, result, rowLimit: serverPaged ? null : request.RowLimit);
+        // With server paging the database already limits and skips the rows. Without it, the
+        // request's RowOffset and RowLimit are applied while reading here.
+        await ReadRowsAsync(reader, result, rowLimit: request.RowLimit, rowOffset: serverPaged ? 0 : request.RowOffset);
     }
 
     /// <summary>
@@ -399,14 +399,16 @@ WHERE {string.Join(combineMode, predicates)}
 
         // Comparison values are typed in a fixed order: boolean words first, then
         // invariant-culture decimals, then text. For example, "1,234.5" becomes 1234.5 and "abc"
-        // stays text.
+        // stays text. Equals keeps a number as its text, so a text column is compared as text and
+        // the database converts it for a numeric column.
         if (string.Equals(value, "true", StringComparison.OrdinalIgnoreCase))
             return true;
 
         if (string.Equals(value, "false", StringComparison.OrdinalIgnoreCase))
             return false;
 
-        if (decimal.TryParse(value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var decimalValue))
+        if (!string.Equals(filterOperator, "Equals", StringComparison.OrdinalIgnoreCase)
+            && decimal.TryParse(value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var decimalValue))
             return decimalValue;
 
         return value;
@@ -617,7 +619,7 @@ LIMIT @__PeltaVelRowLimit OFFSET @__PeltaVelRowOffset;
         await using var reader = await command.ExecuteReaderAsync();
 
         ReadColumns(reader, result);
-        await ReadRowsAsync(reader, result, rowLimit: serverPaged ? null : request.RowLimit);
+        await ReadRowsAsync(reader, result, rowLimit: request.RowLimit, rowOffset: serverPaged ? 0 : request.RowOffset);
     }
 
     /// <summary>
@@ -730,17 +732,20 @@ LIMIT @__PeltaVelRowLimit OFFSET @__PeltaVelRowOffset;
             result.Columns.Add(reader.GetName(i));
     }
 
-    private async Task ReadRowsAsync(IDataReader reader, ReportExecutionResult result, int? rowLimit)
+    private async Task ReadRowsAsync(IDataReader reader, ReportExecutionResult result, int? rowLimit, int rowOffset)
     {
-        // A null limit falls back to 100 rows. When the SQL was server-paged, the callers pass
-        // null, so the 100 cap still applies to whatever the paged query returns.
+        // A null limit falls back to 100 rows. The first rowOffset rows are read and skipped.
         var limited = rowLimit ?? 100;
+        var skipped = 0;
 
         // The cast to dynamic is needed because IDataReader has no ReadAsync. At run time the call
         // binds to the provider reader's own ReadAsync. The loop checks the count first, so no
         // extra row is read once the cap is reached.
         while (result.Rows.Count < limited && await ((dynamic)reader).ReadAsync())
         {
+            if (skipped++ < rowOffset)
+                continue;
+
             var row = new Dictionary<string, object?>();
 
             for (var i = 0; i < reader.FieldCount; i++)

@@ -129,6 +129,7 @@ namespace PeltaVel.Schema.Services
                     CONSTRAINT_NAME,
                     TABLE_NAME AS PARENT_TABLE,
                     COLUMN_NAME AS PARENT_COLUMN,
+                    REFERENCED_TABLE_SCHEMA AS REFERENCED_SCHEMA,
                     REFERENCED_TABLE_NAME AS REFERENCED_TABLE,
                     REFERENCED_COLUMN_NAME AS REFERENCED_COLUMN
                 FROM information_schema.key_column_usage
@@ -148,7 +149,7 @@ namespace PeltaVel.Schema.Services
                     ParentSchemaName = schema,
                     ParentTableName = reader["PARENT_TABLE"]?.ToString() ?? string.Empty,
                     ParentColumnName = reader["PARENT_COLUMN"]?.ToString() ?? string.Empty,
-                    ReferencedSchemaName = schema,
+                    ReferencedSchemaName = reader["REFERENCED_SCHEMA"]?.ToString() ?? string.Empty,
                     ReferencedTableName = reader["REFERENCED_TABLE"]?.ToString() ?? string.Empty,
                     ReferencedColumnName = reader["REFERENCED_COLUMN"]?.ToString() ?? string.Empty
                 });
@@ -163,7 +164,7 @@ namespace PeltaVel.Schema.Services
             // multi-column index becomes several entries with the same name. NON_UNIQUE 0 means
             // unique.
             var query = @"
-                SELECT INDEX_NAME, TABLE_NAME, COLUMN_NAME, NON_UNIQUE
+                SELECT INDEX_NAME, TABLE_NAME, COLUMN_NAME, NON_UNIQUE, SEQ_IN_INDEX
                 FROM information_schema.statistics
                 WHERE TABLE_SCHEMA = @schema";
 
@@ -173,8 +174,8 @@ namespace PeltaVel.Schema.Services
             using var reader = await cmd.ExecuteReaderAsync();
             while (await reader.ReadAsync())
             {
-                // OrdinalPosition is the 1-based row number over the whole result. The third row
-                // read gets 3, whatever index it belongs to.
+                // OrdinalPosition is the column's 1-based place in its index. MySQL names every
+                // primary key index "PRIMARY".
                 indexes.Add(new IndexSchema
                 {
                     IndexName = reader["INDEX_NAME"]?.ToString() ?? string.Empty,
@@ -182,8 +183,8 @@ namespace PeltaVel.Schema.Services
                     TableName = reader["TABLE_NAME"]?.ToString() ?? string.Empty,
                     ColumnName = reader["COLUMN_NAME"]?.ToString() ?? string.Empty,
                     IsUnique = Convert.ToInt32(reader["NON_UNIQUE"]) == 0,
-                    IsPrimaryKey = false,
-                    OrdinalPosition = indexes.Count + 1
+                    IsPrimaryKey = reader["INDEX_NAME"]?.ToString() == "PRIMARY",
+                    OrdinalPosition = Convert.ToInt32(reader["SEQ_IN_INDEX"])
                 });
             }
             return indexes;

@@ -132,6 +132,7 @@ namespace PeltaVel.Schema.Services
                     CONSTRAINT_NAME,
                     TABLE_NAME AS PARENT_TABLE,
                     COLUMN_NAME AS PARENT_COLUMN,
+                    REFERENCED_TABLE_SCHEMA AS REFERENCED_SCHEMA,
                     REFERENCED_TABLE_NAME AS REFERENCED_TABLE,
                     REFERENCED_COLUMN_NAME AS REFERENCED_COLUMN
                 FROM information_schema.key_column_usage
@@ -150,7 +151,7 @@ namespace PeltaVel.Schema.Services
                     ParentSchemaName = schema,
                     ParentTableName = reader["PARENT_TABLE"]?.ToString() ?? string.Empty,
                     ParentColumnName = reader["PARENT_COLUMN"]?.ToString() ?? string.Empty,
-                    ReferencedSchemaName = schema,
+                    ReferencedSchemaName = reader["REFERENCED_SCHEMA"]?.ToString() ?? string.Empty,
                     ReferencedTableName = reader["REFERENCED_TABLE"]?.ToString() ?? string.Empty,
                     ReferencedColumnName = reader["REFERENCED_COLUMN"]?.ToString() ?? string.Empty
                 });
@@ -164,7 +165,7 @@ namespace PeltaVel.Schema.Services
             var indexes = new List<IndexSchema>();
 
             await using var cmd = new MySqlCommand(@"
-                SELECT INDEX_NAME, TABLE_NAME, COLUMN_NAME, NON_UNIQUE
+                SELECT INDEX_NAME, TABLE_NAME, COLUMN_NAME, NON_UNIQUE, SEQ_IN_INDEX
                 FROM information_schema.statistics
                 WHERE TABLE_SCHEMA = @schema", connection);
 
@@ -180,8 +181,8 @@ namespace PeltaVel.Schema.Services
                     TableName = reader["TABLE_NAME"]?.ToString() ?? string.Empty,
                     ColumnName = reader["COLUMN_NAME"]?.ToString() ?? string.Empty,
                     IsUnique = Convert.ToInt32(reader["NON_UNIQUE"]) == 0,
-                    IsPrimaryKey = false,
-                    OrdinalPosition = indexes.Count + 1
+                    IsPrimaryKey = reader["INDEX_NAME"]?.ToString() == "PRIMARY",
+                    OrdinalPosition = Convert.ToInt32(reader["SEQ_IN_INDEX"])
                 });
             }
 

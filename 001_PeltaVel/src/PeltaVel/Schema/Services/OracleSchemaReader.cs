@@ -157,11 +157,12 @@ namespace PeltaVel.Schema.Services
                     a.CONSTRAINT_NAME,
                     a.TABLE_NAME AS PARENT_TABLE,
                     b.COLUMN_NAME AS PARENT_COLUMN,
+                    c.OWNER AS REFERENCED_OWNER,
                     c.TABLE_NAME AS REFERENCED_TABLE,
                     c.COLUMN_NAME AS REFERENCED_COLUMN
                 FROM ALL_CONSTRAINTS a
                 JOIN ALL_CONS_COLUMNS b ON a.CONSTRAINT_NAME = b.CONSTRAINT_NAME AND a.OWNER = b.OWNER
-                JOIN ALL_CONS_COLUMNS c ON a.R_CONSTRAINT_NAME = c.CONSTRAINT_NAME AND a.R_OWNER = c.OWNER
+                JOIN ALL_CONS_COLUMNS c ON a.R_CONSTRAINT_NAME = c.CONSTRAINT_NAME AND a.R_OWNER = c.OWNER AND b.POSITION = c.POSITION
                 WHERE a.OWNER = :owner 
                   AND a.CONSTRAINT_TYPE = 'R'", connection);
             try
@@ -178,7 +179,7 @@ namespace PeltaVel.Schema.Services
                             ParentSchemaName = owner,
                             ParentTableName = reader["PARENT_TABLE"]?.ToString() ?? string.Empty,
                             ParentColumnName = reader["PARENT_COLUMN"]?.ToString() ?? string.Empty,
-                            ReferencedSchemaName = owner,
+                            ReferencedSchemaName = reader["REFERENCED_OWNER"]?.ToString() ?? string.Empty,
                             ReferencedTableName = reader["REFERENCED_TABLE"]?.ToString() ?? string.Empty,
                             ReferencedColumnName = reader["REFERENCED_COLUMN"]?.ToString() ?? string.Empty
                         });
@@ -199,9 +200,12 @@ namespace PeltaVel.Schema.Services
         {
             var indexes = new List<IndexSchema>();
             var cmd = new OracleCommand(@"
-                SELECT INDEX_NAME, TABLE_NAME, COLUMN_NAME, UNIQUENESS
-                FROM ALL_IND_COLUMNS
-                WHERE TABLE_OWNER = :owner", connection);
+                SELECT ic.INDEX_NAME, ic.TABLE_NAME, ic.COLUMN_NAME, ic.COLUMN_POSITION, i.UNIQUENESS, pk.CONSTRAINT_TYPE
+                FROM ALL_IND_COLUMNS ic
+                JOIN ALL_INDEXES i ON i.OWNER = ic.INDEX_OWNER AND i.INDEX_NAME = ic.INDEX_NAME
+                LEFT JOIN ALL_CONSTRAINTS pk ON pk.OWNER = ic.TABLE_OWNER AND pk.TABLE_NAME = ic.TABLE_NAME
+                    AND pk.CONSTRAINT_TYPE = 'P' AND pk.INDEX_NAME = ic.INDEX_NAME
+                WHERE ic.TABLE_OWNER = :owner", connection);
             try
             {
                 cmd.Parameters.Add(new OracleParameter(":owner", owner));
@@ -217,8 +221,8 @@ namespace PeltaVel.Schema.Services
                             TableName = reader["TABLE_NAME"]?.ToString() ?? string.Empty,
                             ColumnName = reader["COLUMN_NAME"]?.ToString() ?? string.Empty,
                             IsUnique = reader["UNIQUENESS"]?.ToString() == "UNIQUE",
-                            IsPrimaryKey = false,
-                            OrdinalPosition = indexes.Count + 1
+                            IsPrimaryKey = reader["CONSTRAINT_TYPE"]?.ToString() == "P",
+                            OrdinalPosition = Convert.ToInt32(reader["COLUMN_POSITION"])
                         });
                     }
                     return indexes;
@@ -304,6 +308,8 @@ namespace PeltaVel.Schema.Services
                 "VARCHAR2" or "NVARCHAR2" or "CHAR" or "NCHAR" => "VARCHAR",
                 "CLOB" or "NCLOB" => "TEXT",
                 "TIMESTAMP" or "DATE" => "DATETIME",
+                // The dictionary reports timestamps with their precision, as in "TIMESTAMP(6)".
+                _ when normalized.StartsWith("TIMESTAMP(") => "DATETIME",
                 "BLOB" => "BLOB",
                 _ => normalized
             };

@@ -47,15 +47,15 @@ public class PostgreSQLSchemaReader : IDatabaseSchemaReader
         object result = await command.ExecuteScalarAsync();
         // Falls back to "public" when current_schema() yields nothing, which happens when no
         // schema on the search path exists.
-        return result?.ToString() ?? "public";
+        return result as string ?? "public";
     }
 
     private async Task<List<TableSchema>> ReadTablesAsync(NpgsqlConnection connection)
     {
-        // Keys are "schema.table" compared without case, so tables whose names differ only in case
-        // share one entry and their columns are merged.
+        // Keys are "schema.table" compared with case, so tables whose quoted names differ only in
+        // case stay apart.
         var tables = new Dictionary<string, TableSchema>(
-            StringComparer.OrdinalIgnoreCase);
+            StringComparer.Ordinal);
 
         await using var command = new NpgsqlCommand(
             @"

@@ -45,7 +45,7 @@ public class SqliteSchemaReader : IDatabaseSchemaReader
 SELECT name
 FROM sqlite_master
 WHERE type = 'table'
-  AND name NOT LIKE 'sqlite_%'
+  AND name NOT LIKE 'sqlite\_%' ESCAPE '\'
 ORDER BY name;", connection);
 
         await using var reader = await command.ExecuteReaderAsync();
@@ -107,6 +107,10 @@ ORDER BY name;", connection);
                     : reader["dflt_value"]?.ToString()
             });
         }
+
+        // Only a single-column INTEGER primary key aliases the rowid and counts as identity.
+        if (columns.Count(c => c.IsPrimaryKey) > 1)
+            columns.ForEach(c => c.IsIdentity = false);
 
         return columns;
     }

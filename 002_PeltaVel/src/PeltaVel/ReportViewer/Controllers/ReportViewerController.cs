@@ -606,9 +606,9 @@ namespace PeltaVel.ReportViewer.Controllers
 
             var text = value.ToString() ?? string.Empty;
 
-            // Text is parsed in the invariant culture first, then in the current culture. If both
-            // fail, the result is null, which the callers treat as 0.
-            if (decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var invariantParsed))
+            // Text is parsed in the invariant culture first, without thousands separators, then in
+            // the current culture. If both fail, the result is null, which the callers treat as 0.
+            if (decimal.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var invariantParsed))
                 return invariantParsed;
 
             if (decimal.TryParse(text, out var currentCulturePased))
@@ -632,7 +632,8 @@ namespace PeltaVel.ReportViewer.Controllers
                     return filters;
 
                 // The parameter index only advances for accepted filters. Names therefore run from
-                // __PeltaVelColumnFilter0 upward without gaps, in array order.
+                // PeltaVelColumnFilter0 upward without gaps, in array order. They start with a
+                // letter, as Oracle bind names must.
                 var parameterIndex = 0;
 
                 foreach (var item in json.RootElement.EnumerateArray())
@@ -673,7 +674,7 @@ namespace PeltaVel.ReportViewer.Controllers
                         ColumnName = columnName.Trim(),
                         Operator = filterOperator.Trim(),
                         Value = filterValue ?? string.Empty,
-                        ParameterName = "__PeltaVelColumnFilter" + parameterIndex.ToString(CultureInfo.InvariantCulture)
+                        ParameterName = "PeltaVelColumnFilter" + parameterIndex.ToString(CultureInfo.InvariantCulture)
                     });
 
                     parameterIndex++;
@@ -807,9 +808,9 @@ namespace PeltaVel.ReportViewer.Controllers
                 return sql;
 
             // The filtered query wraps the report SQL as a derived table, so the filters can refer
-            // to its output column names. The same parameter names are bound later by
-            // AddColumnFilterParameters.
-            return "\nSELECT *\nFROM (\n" + trimmedSql + "\n) AS PeltaVelFilteredSource\nWHERE " + string.Join(joiner, whereParts);
+            // to its output column names. The alias takes no "AS", which Oracle rejects. The same
+            // parameter names are bound later by AddColumnFilterParameters.
+            return "\nSELECT *\nFROM (\n" + trimmedSql + "\n) PeltaVelFilteredSource\nWHERE " + string.Join(joiner, whereParts);
         }
 
         private string BuildColumnFilterPredicate(RuntimeColumnFilter filter, string normalizedProvider)
@@ -817,12 +818,16 @@ namespace PeltaVel.ReportViewer.Controllers
             var escapedColumn = EscapeColumnName(filter.ColumnName, normalizedProvider);
             var paramName = GetParameterPrefix(normalizedProvider) + filter.ParameterName;
 
-            // The text operators compare against the value cast to text, so numeric and date
-            // columns can also be matched with LIKE. Equals, Greater Than and Less Than compare
-            // the raw column against the typed parameter.
-            var literalTextExpression = normalizedProvider == "sqlite"
-                ? "CAST(" + escapedColumn + " AS TEXT)"
-                : "CAST(" + escapedColumn + " AS NVARCHAR(MAX))";
+            // The text operators compare against the value cast to text, in each provider's own
+            // form, so numeric and date columns can also be matched with LIKE. Equals, Greater
+            // Than and Less Than compare the raw column against the typed parameter.
+            var literalTextExpression = normalizedProvider switch
+            {
+                "sqlserver" => "CAST(" + escapedColumn + " AS NVARCHAR(MAX))",
+                "mysql" or "mariadb" => "CAST(" + escapedColumn + " AS CHAR)",
+                "oracle" => "TO_CHAR(" + escapedColumn + ")",
+                _ => "CAST(" + escapedColumn + " AS TEXT)"
+            };
 
             var op = (filter.Operator ?? string.Empty).Trim();
 
@@ -866,14 +871,13 @@ namespace PeltaVel.ReportViewer.Controllers
             if (normalizedProvider == "sqlite")
                 return "\"" + columnName.Replace("\"", "\"\"") + "\"";
 
-            // For non-SQLite providers each "]" ends up doubled to "]]", which is the escape
-            // inside bracket-quoted names.
-            return "[" + columnName.Replace("]", "]] ").Replace("]] ", "]]") + "]";
+            // Other providers quote as they do for sorting and search.
+            return QuoteIdentifier(normalizedProvider, columnName);
         }
 
         private string GetParameterPrefix(string normalizedProvider)
         {
-            return normalizedProvider == "sqlite" ? "$" : "@";
+            return normalizedProvider == "sqlite" ? "$" : normalizedProvider == "oracle" ? ":" : "@";
         }
 
         private object GetColumnFilterParameterValue(RuntimeColumnFilter filter)
@@ -919,7 +923,8 @@ namespace PeltaVel.ReportViewer.Controllers
                     continue;
 
                 var parameter = command.CreateParameter();
-                parameter.ParameterName = GetParameterPrefix(normalizedProvider) + filter.ParameterName;
+                // Oracle names the parameter without the ":" that the SQL text uses.
+                parameter.ParameterName = (normalizedProvider == "oracle" ? string.Empty : GetParameterPrefix(normalizedProvider)) + filter.ParameterName;
                 parameter.Value = GetColumnFilterParameterValue(filter) ?? DBNull.Value;
                 command.Parameters.Add(parameter);
             }
@@ -1245,7 +1250,8 @@ namespace PeltaVel.ReportViewer.Controllers
         {
             // "WHERE 1 = 0" returns the column schema without fetching rows. The date and filter
             // parameters are still bound, because the inner SQL refers to them.
-            return "SELECT * FROM (" + executableSql + ") AS PeltaVelColumnSource WHERE 1 = 0";
+            // The alias takes no "AS", which Oracle rejects.
+            return "SELECT * FROM (" + executableSql + ") PeltaVelColumnSource WHERE 1 = 0";
         }
 
         private static string BuildCountSql(string executableSql, string searchPredicate)
@@ -1254,7 +1260,7 @@ namespace PeltaVel.ReportViewer.Controllers
                 ? string.Empty
                 : " WHERE " + searchPredicate;
 
-            return "SELECT COUNT(1) FROM (" + executableSql + ") AS PeltaVelCountSource" + whereSql;
+            return "SELECT COUNT(1) FROM (" + executableSql + ") PeltaVelCountSource" + whereSql;
         }
 
         private static string BuildPagedSql(

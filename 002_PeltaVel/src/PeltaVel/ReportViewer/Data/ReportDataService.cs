@@ -17,6 +17,7 @@ public class ReportDataService
 {
     private readonly string _connectionString;
     private bool _tableChecked;
+    private static readonly Lock SchemaLock = new();
 
     /// <summary>
     /// Special column handler
@@ -37,6 +38,8 @@ public class ReportDataService
         if (_tableChecked)
             return;
 
+        // One check at a time across all instances, so two first calls never both add a column.
+        using var schemaScope = SchemaLock.EnterScope();
         using var connection = new SqliteConnection(_connectionString);
         connection.Open();
 
@@ -79,8 +82,7 @@ public class ReportDataService
         AddColumnIfNotExists(connection, "ShowTotalsRow", "INTEGER NOT NULL DEFAULT 0");
         AddColumnIfNotExists(connection, "ShowLegend", "INTEGER NOT NULL DEFAULT 0");
 
-        // The flag is not synchronized, so concurrent first calls may each run the check. That is
-        // harmless, because every statement is idempotent.
+        // Concurrent first calls wait on the lock, and the later one then finds every column.
         _tableChecked = true;
     }
 

@@ -596,11 +596,11 @@ public sealed class SeasonalSalesSignalEngine
 
         var text = rawValue.ToString() ?? string.Empty;
 
-        // Invariant culture is tried first, so "1.5" is read the same everywhere; the current
-        // culture parse is only a fallback.
+        // Invariant culture is tried first, so "1.5" is read the same everywhere; it takes no
+        // thousands separator, so a decimal comma such as "1,5" falls to the current culture.
         if (decimal.TryParse(
                 text,
-                System.Globalization.NumberStyles.Any,
+                System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands,
                 System.Globalization.CultureInfo.InvariantCulture,
                 out var invariantValue))
         {
