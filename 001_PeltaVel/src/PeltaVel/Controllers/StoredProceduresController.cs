@@ -232,8 +232,7 @@ namespace PeltaVel.Controllers
             await using var reader = await cmd.ExecuteReaderAsync();
             if (await reader.ReadAsync())
             {
-                // Without rights on the routine the server returns no definition.
-                return reader["Create Procedure"] as string;
+                return reader.GetString("Create Procedure");
             }
             return null;
         }
