@@ -1,4 +1,5 @@
 using PeltaVel.AI.Services;
+using PeltaVel.Reporting.Interfaces;
 using PeltaVel.Reporting.Models;
 using PeltaVel.Reporting.Services;
 using PeltaVel.Schema.Models;
@@ -21,14 +22,14 @@ public class OpportunityTests
         var schema = new DatabaseSchema { ProviderName = "SQLite" };
         schema.Tables.Add(Table("Customer", "CustomerId", "Points"));
         schema.Tables.Add(Table("Invoice", "InvoiceId", "CustomerId"));
-        schema.Tables.Add(Table("Payment", "PaymentId", "CustomerId"));
+        schema.Tables.Add(Table("Account", "AccountId", "CustomerId"));
 
-        var reports = await new AiReportOpportunityEngine(new ZeroTrainingDecisionService()).GenerateReportOpportunitiesAsync(schema);
-        var joins = reports.SelectMany(r => r.Joins).Select(j => j.LeftTable + ">" + j.RightTable).ToList();
-
-        Assert.Contains("Invoice>Customer", joins);
-        Assert.Contains("Payment>Customer", joins);
-        Assert.Equal(2, joins.Count);
+        foreach (var engine in new IReportOpportunityEngine[] { new AiReportOpportunityEngine(new ZeroTrainingDecisionService()), new ReportOpportunityEngine() })
+        {
+            var reports = await engine.GenerateReportOpportunitiesAsync(schema);
+            var joins = reports.SelectMany(r => r.Joins).Select(j => j.LeftTable + ">" + j.RightTable).OrderBy(j => j);
+            Assert.Equal(new[] { "Account>Customer", "Invoice>Customer" }, joins);
+        }
     }
 
     [Fact]

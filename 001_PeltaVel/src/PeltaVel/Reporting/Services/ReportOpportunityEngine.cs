@@ -586,8 +586,11 @@ public class ReportOpportunityEngine : IReportOpportunityEngine
         var parentTableName = Singularize(NormalizeIdentifierName(parentTable.TableName));
         var parentTableNameRaw = NormalizeIdentifierName(parentTable.TableName);
 
+        // Only the parent's own key columns, or its primary identifier, can be matched, so a
+        // sibling's non-key ID column never becomes a join target.
+        var parentPrimaryIdentifier = GetPrimaryIdentifierColumn(parentTable);
         var parentIdentifierCandidates = parentTable.Columns
-            .Where(IsIdLikeColumn)
+            .Where(c => IsIdLikeColumn(c) && (c.IsPrimaryKey || c == parentPrimaryIdentifier))
             .OrderByDescending(c => c.IsPrimaryKey)
             .ThenBy(c => c.OrdinalPosition)
             .ToList();
