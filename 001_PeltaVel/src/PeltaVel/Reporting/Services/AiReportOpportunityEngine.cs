@@ -639,9 +639,9 @@ Return ONLY the JSON array. No explanations, no markdown.
             // sibling's non-key ID column never becomes a join target. Primary-key columns are
             // tried first, then by ordinal position, so when several parent columns match, the key
             // wins.
-            var parentPrimaryIdentifier = GetPrimaryIdentifierColumn(parentTable);
+            var primaryIdentifier = GetPrimaryIdentifierColumn(parentTable);
             var parentIdentifierCandidates = parentTable.Columns
-                .Where(c => IsIdLikeColumn(c) && (c.IsPrimaryKey || c == parentPrimaryIdentifier))
+                .Where(c => IsIdLikeColumn(c) && (c.IsPrimaryKey || c == primaryIdentifier))
                 .OrderByDescending(c => c.IsPrimaryKey)
                 .ThenBy(c => c.OrdinalPosition)
                 .ToList();
@@ -665,7 +665,6 @@ Return ONLY the JSON array. No explanations, no markdown.
             // Third tier: the child column is named after the parent table, e.g. table
             // "Categories" singularizes to "category", so "CategoryId" joins to the parent's
             // primary identifier even if that column is just "Id".
-            var primaryIdentifier = GetPrimaryIdentifierColumn(parentTable);
             if (primaryIdentifier != null && !IsSameColumn(childTable, childColumn, parentTable, primaryIdentifier))
             {
                 // Both the singular and the raw table name are tried, since Singularize only

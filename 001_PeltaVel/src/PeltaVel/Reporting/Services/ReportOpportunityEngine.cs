@@ -588,9 +588,9 @@ public class ReportOpportunityEngine : IReportOpportunityEngine
 
         // Only the parent's own key columns, or its primary identifier, can be matched, so a
         // sibling's non-key ID column never becomes a join target.
-        var parentPrimaryIdentifier = GetPrimaryIdentifierColumn(parentTable);
+        var primaryParentIdentifier = GetPrimaryIdentifierColumn(parentTable);
         var parentIdentifierCandidates = parentTable.Columns
-            .Where(c => IsIdLikeColumn(c) && (c.IsPrimaryKey || c == parentPrimaryIdentifier))
+            .Where(c => IsIdLikeColumn(c) && (c.IsPrimaryKey || c == primaryParentIdentifier))
             .OrderByDescending(c => c.IsPrimaryKey)
             .ThenBy(c => c.OrdinalPosition)
             .ToList();
@@ -612,8 +612,6 @@ public class ReportOpportunityEngine : IReportOpportunityEngine
         {
             return strippedParentPrefixMatch;
         }
-
-        var primaryParentIdentifier = GetPrimaryIdentifierColumn(parentTable);
 
         if (primaryParentIdentifier != null &&
             !IsSameColumn(childTable, childColumn, parentTable, primaryParentIdentifier))
