@@ -1468,26 +1468,8 @@ ORDER BY PeriodYear, PeriodMonth;";
             using var connection = new SqliteConnection(connectionString);
             await connection.OpenAsync();
 
-            const string sql = @"
-                INSERT INTO SavedReports
-                (Id, Name, Description, ReportOpportunityId, OriginalKey, SqlText, ProviderName,
-                 ConnectionString, ParametersJson, IsParameterized, DisplaySettingsJson,
-                 ColumnConfigsJson, DefaultOrderJson, AiGenerated, EngineVersion, GroupName)
-                VALUES
-                (@Id, @Name, @Description, @ReportOpportunityId, @OriginalKey, @SqlText, @ProviderName,
-                 @ConnectionString, @ParametersJson, @IsParameterized, @DisplaySettingsJson,
-                 @ColumnConfigsJson, @DefaultOrderJson, @AiGenerated, @EngineVersion, @GroupName)
-                ON CONFLICT(Id) DO UPDATE SET
-                    Name = excluded.Name, Description = excluded.Description, ReportOpportunityId = excluded.ReportOpportunityId,
-                    OriginalKey = excluded.OriginalKey, SqlText = excluded.SqlText, ProviderName = excluded.ProviderName,
-                    ConnectionString = excluded.ConnectionString, ParametersJson = excluded.ParametersJson,
-                    IsParameterized = excluded.IsParameterized, DisplaySettingsJson = excluded.DisplaySettingsJson,
-                    ColumnConfigsJson = excluded.ColumnConfigsJson, DefaultOrderJson = excluded.DefaultOrderJson,
-                    AiGenerated = excluded.AiGenerated, EngineVersion = excluded.EngineVersion, GroupName = excluded.GroupName,
-                    LastModifiedUtc = CURRENT_TIMESTAMP;";
-
             using var cmd = connection.CreateCommand();
-            cmd.CommandText = sql;
+            cmd.CommandText = SavedReportsController.SaveReportSql;
 
             // Ids are stored in the form SavedReportsController looks them up by.
             savedReport.Id = SavedReportsController.NormalizeReportId(savedReport.Id) ?? Guid.NewGuid().ToString("N");

@@ -267,23 +267,7 @@ namespace PeltaVel.Controllers
             connection.Open();
 
             using var cmd = connection.CreateCommand();
-            cmd.CommandText = @"
-        INSERT INTO SavedReports
-        (Id, Name, Description, ReportOpportunityId, OriginalKey, SqlText, ProviderName,
-         ConnectionString, ParametersJson, IsParameterized, DisplaySettingsJson,
-         ColumnConfigsJson, DefaultOrderJson, AiGenerated, EngineVersion, GroupName)
-        VALUES
-        (@Id, @Name, @Description, @ReportOpportunityId, @OriginalKey, @SqlText, @ProviderName,
-         @ConnectionString, @ParametersJson, @IsParameterized, @DisplaySettingsJson,
-         @ColumnConfigsJson, @DefaultOrderJson, @AiGenerated, @EngineVersion, @GroupName)
-        ON CONFLICT(Id) DO UPDATE SET
-            Name = excluded.Name, Description = excluded.Description, ReportOpportunityId = excluded.ReportOpportunityId,
-            OriginalKey = excluded.OriginalKey, SqlText = excluded.SqlText, ProviderName = excluded.ProviderName,
-            ConnectionString = excluded.ConnectionString, ParametersJson = excluded.ParametersJson,
-            IsParameterized = excluded.IsParameterized, DisplaySettingsJson = excluded.DisplaySettingsJson,
-            ColumnConfigsJson = excluded.ColumnConfigsJson, DefaultOrderJson = excluded.DefaultOrderJson,
-            AiGenerated = excluded.AiGenerated, EngineVersion = excluded.EngineVersion, GroupName = excluded.GroupName,
-            LastModifiedUtc = CURRENT_TIMESTAMP;";
+            cmd.CommandText = SaveReportSql;
 
             cmd.Parameters.AddWithValue("@Id", normalizedId);
             cmd.Parameters.AddWithValue("@Name", reportName);
@@ -657,6 +641,28 @@ namespace PeltaVel.Controllers
                 .Trim()
                 .ToLowerInvariant();
         }
+
+        /// <summary>
+        /// Inserts a report, or updates it in place when its Id is taken, so CreatedUtc,
+        /// ExecutionCount and the viewer's own columns stay. Reports and AiInsights save with it too.
+        /// </summary>
+        internal const string SaveReportSql = @"
+        INSERT INTO SavedReports
+        (Id, Name, Description, ReportOpportunityId, OriginalKey, SqlText, ProviderName,
+         ConnectionString, ParametersJson, IsParameterized, DisplaySettingsJson,
+         ColumnConfigsJson, DefaultOrderJson, AiGenerated, EngineVersion, GroupName)
+        VALUES
+        (@Id, @Name, @Description, @ReportOpportunityId, @OriginalKey, @SqlText, @ProviderName,
+         @ConnectionString, @ParametersJson, @IsParameterized, @DisplaySettingsJson,
+         @ColumnConfigsJson, @DefaultOrderJson, @AiGenerated, @EngineVersion, @GroupName)
+        ON CONFLICT(Id) DO UPDATE SET
+            Name = excluded.Name, Description = excluded.Description, ReportOpportunityId = excluded.ReportOpportunityId,
+            OriginalKey = excluded.OriginalKey, SqlText = excluded.SqlText, ProviderName = excluded.ProviderName,
+            ConnectionString = excluded.ConnectionString, ParametersJson = excluded.ParametersJson,
+            IsParameterized = excluded.IsParameterized, DisplaySettingsJson = excluded.DisplaySettingsJson,
+            ColumnConfigsJson = excluded.ColumnConfigsJson, DefaultOrderJson = excluded.DefaultOrderJson,
+            AiGenerated = excluded.AiGenerated, EngineVersion = excluded.EngineVersion, GroupName = excluded.GroupName,
+            LastModifiedUtc = CURRENT_TIMESTAMP;";
 
         internal static string? NormalizeReportId(string? id)
         {
