@@ -45,12 +45,8 @@ public static class TestDatabases
     /// </summary>
     public static string CreateSqliteFile(string sql)
     {
-        string path = Path.Combine(Path.GetTempPath(), "peltavel-" + Guid.NewGuid().ToString("N") + ".aidb");
-        using var connection = new SqliteConnection("Data Source=" + path);
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        command.ExecuteNonQuery();
-        return "Data Source=" + path;
+        string connectionString = "Data Source=" + Path.Combine(Path.GetTempPath(), "peltavel-" + Guid.NewGuid().ToString("N") + ".aidb");
+        ExecuteSqlite(connectionString, sql);
+        return connectionString;
     }
 }
