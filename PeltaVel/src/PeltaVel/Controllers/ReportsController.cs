@@ -1275,11 +1275,11 @@ ORDER BY column_ordinal;";
             {
                 if (!string.IsNullOrWhiteSpace(effectiveConnection))
                 {
-                    var schemaReader2 = ResolveSchemaReader(effectiveProvider);
-                    var schema2 = await schemaReader2.ReadSchemaAsync(effectiveConnection);
+                    var schemaReader = ResolveSchemaReader(effectiveProvider);
+                    var reportSchema = await schemaReader.ReadSchemaAsync(effectiveConnection);
 
-                    ViewBag.ZDateColumns = GetValidDateColumnsForSql(schema2, report.QueryTemplate?.SqlText ?? string.Empty);
-                    ViewBag.SummableColumns = GetSummableColumns(schema2, effectiveProvider);
+                    ViewBag.ZDateColumns = GetValidDateColumnsForSql(reportSchema, report.QueryTemplate?.SqlText ?? string.Empty);
+                    ViewBag.SummableColumns = GetSummableColumns(reportSchema, effectiveProvider);
                 }
             }
             catch

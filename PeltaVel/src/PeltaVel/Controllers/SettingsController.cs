@@ -379,12 +379,12 @@ ON CONFLICT(Key) DO UPDATE SET Value = excluded.Value;";
                 var pm = new PathManager();
 
                 string libs = pm.GetWritableFolder("Libs");
-                string dictatorDb = Path.Combine(libs, "pandata.aidb");
+                string pandataDb = Path.Combine(libs, "pandata.aidb");
 
-                if (!System.IO.File.Exists(dictatorDb))
+                if (!System.IO.File.Exists(pandataDb))
                     return NotFound("Settings database (pandata.aidb) not found.");
 
-                using (var conn = new SqliteConnection($"Data Source={dictatorDb};"))
+                using (var conn = new SqliteConnection($"Data Source={pandataDb};"))
                 {
                     conn.Open();
 
@@ -478,10 +478,10 @@ WHERE Key IN ('Sound.save','Sound.delete','Sound.help','Sound_save','Sound_delet
 
                 // ✅ WRITE root DB
                 string libs = pm.GetWritableFolder("Libs");
-                string dictatorDb = Path.Combine(libs, "pandata.aidb");
+                string pandataDb = Path.Combine(libs, "pandata.aidb");
 
                 // ✅ If DB not there, return blank (don’t fallback to install)
-                if (!System.IO.File.Exists(dictatorDb))
+                if (!System.IO.File.Exists(pandataDb))
                     return Ok(new { fileName = "" });
 
                 string fileName = null;
@@ -495,7 +495,7 @@ WHERE Key IN ('Sound.save','Sound.delete','Sound.help','Sound_save','Sound_delet
                 string legacyKey = $"Sound_{zaction}";
 
 
-                using (var conn = new SqliteConnection($"Data Source={dictatorDb};"))
+                using (var conn = new SqliteConnection($"Data Source={pandataDb};"))
                 {
                     conn.Open();
 

@@ -611,8 +611,8 @@ namespace PeltaVel.ReportViewer.Controllers
             if (decimal.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var invariantParsed))
                 return invariantParsed;
 
-            if (decimal.TryParse(text, out var currentCulturePased))
-                return currentCulturePased;
+            if (decimal.TryParse(text, out var currentCultureParsed))
+                return currentCultureParsed;
 
             return null;
         }
@@ -1725,8 +1725,8 @@ namespace PeltaVel.ReportViewer.Controllers
                 return invariantParsed.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             }
 
-            if (DateTime.TryParse(value, out var currentCulturePased))
-                return currentCulturePased.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            if (DateTime.TryParse(value, out var currentCultureParsed))
+                return currentCultureParsed.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
             return fallbackIsoDate;
         }
