@@ -48,7 +48,7 @@ global::Microsoft.AspNetCore.Html.HtmlString scriptNonce = RoleAddingMiddleware.
 </div>
 <br />
 
-<!-- === COMING SOON SECTION (added here) === -->
+<!-- === COMING SOON SECTION === -->
 <div class=""text-center mt-4"">
     <span class=""badge bg-warning text-dark fs-4 px-4 py-2 rounded-pill"" style=""font-weight: 600; letter-spacing: 0.5px;"">
         COMING SOON

@@ -1139,7 +1139,6 @@ ORDER BY PeriodYear, PeriodMonth;";
             if (string.IsNullOrWhiteSpace(reportKey))
                 return Content("Missing report Id/Key.");
 
-            // === Use PathManager ===
             var pathManager = new PathManager();
             string dbPath = pathManager.GetSavedReportsDatabasePath();
 
@@ -1714,7 +1713,6 @@ ORDER BY PeriodYear, PeriodMonth;";
             string realProvider = "SQLite";
             string realConnectionString = $"Data Source={_demoDatabaseInitializer.EnsureDemoDatabaseExists()};";
 
-            // === Use PathManager ===
             var pathManager = new PathManager();
             string dbPath = pathManager.GetSavedReportsDatabasePath();
 

@@ -626,8 +626,7 @@ LIMIT 1;";
         public async Task<IActionResult> TestOllamaVoice2Sql([FromBody] Voice2SqlDemoRequest request)
         {
             // Alias endpoint that runs the same check as TestQwenReportModel.
-            var result = await TestQwenReportModel(request);
-            return result;
+            return await TestQwenReportModel(request);
         }
         [IgnoreAntiforgeryToken]
         [HttpPost]

@@ -59,18 +59,14 @@ namespace PeltaVel.Controllers
             switch (provider)
             {
                 case "sqlserver":
-                    var sqlList = await GetSqlServerProcedureNamesAsync(connectionString);
-                    return sqlList;
+                    return await GetSqlServerProcedureNamesAsync(connectionString);
                 case "postgresql":
-                    var pgList = await GetPostgresProcedureNamesAsync(connectionString);
-                    return pgList;
+                    return await GetPostgresProcedureNamesAsync(connectionString);
                 case "mysql":
                 case "mariadb":
-                    var myList = await GetMySqlProcedureNamesAsync(connectionString);
-                    return myList;
+                    return await GetMySqlProcedureNamesAsync(connectionString);
                 case "oracle":
-                    var oraList = await GetOracleProcedureNamesAsync(connectionString);
-                    return oraList;
+                    return await GetOracleProcedureNamesAsync(connectionString);
                 case "sqlite":
                     return new List<string> { "-- SQLite does not support stored procedures --" };
                 default:

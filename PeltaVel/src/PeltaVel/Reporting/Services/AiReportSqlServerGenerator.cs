@@ -190,8 +190,7 @@ Generate the SQL now:
             // Duplicate column names across tables are collapsed so each physical name is
             // requested once.
             var physicalNames = report.Columns.Select(c => c.ColumnName).Distinct().ToList();
-            var aliases = await _fieldAliasService.GenerateAliasesAsync(physicalNames);
-            return aliases;
+            return await _fieldAliasService.GenerateAliasesAsync(physicalNames);
         }
 
         private string BuildFullTableName(ReportTableUsage table)
