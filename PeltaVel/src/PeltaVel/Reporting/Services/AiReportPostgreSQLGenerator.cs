@@ -81,8 +81,7 @@ Generate the SQL now:";
 
             // The 512 passed with the prompt bounds the completion; a longer query may come back
             // cut off and is returned as it is.
-            var response = await _llmService.CompleteAsync(prompt, 512);
-            var generatedSql = response;
+            var generatedSql = await _llmService.CompleteAsync(prompt, 512);
 
             // Cleanup
             generatedSql = generatedSql.Trim();
