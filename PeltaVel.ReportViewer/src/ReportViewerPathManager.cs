@@ -320,8 +320,7 @@ public class ReportViewerPathManager
                 }
 
                 // GetParent returns null at the root, which ends the walk.
-                var parent = Directory.GetParent(current)?.FullName;
-                current = parent;
+                current = Directory.GetParent(current)?.FullName;
             }
         }
     }
@@ -386,8 +385,7 @@ public class ReportViewerPathManager
         if (!Directory.Exists(installedPath))
         {
             // Writable location for user-downloaded models.
-            var writableFolder = Path.Combine(GetWritableFolder("Models"), "Phi-4-mini-instruct-onnx", "cpu-int4-rtn-block-32-acc-level-4");
-            installedPath = writableFolder;
+            installedPath = Path.Combine(GetWritableFolder("Models"), "Phi-4-mini-instruct-onnx", "cpu-int4-rtn-block-32-acc-level-4");
         }
         LastResolvedPath = installedPath;
         return installedPath;

@@ -115,7 +115,7 @@ namespace PeltaVel.ReportViewer.Controllers
 
                 // These defaults matter for the date range echoed back to the client.
                 // AddDateRangeParameters applies the same defaults again at bind time.
-                var effectiveDtFrom = NormalizeIsoDate(dtFrom, GetStartOfYearIsoDate());
+                var effectiveDtFrom = NormalizeIsoDate(dtFrom, GetDefaultStartIsoDate());
                 var effectiveDtTo = NormalizeIsoDate(dtTo, GetTodayIsoDate());
 
                 var viewerLicense = new ViewerLicenseService(_savedReportsConnectionString);
@@ -1030,7 +1030,6 @@ namespace PeltaVel.ReportViewer.Controllers
             string columnFilterMode)
         {
             var rows = new List<Dictionary<string, object>>();
-            var columns = new List<string>();
 
             var normalizedProvider = NormalizeProviderName(providerName);
 
@@ -1047,7 +1046,7 @@ namespace PeltaVel.ReportViewer.Controllers
 
             // The columns are read from the already filtered query. This fixes which names the
             // global search and the sort may refer to.
-            columns = await ReadColumnsAsync(conn, normalizedProvider, executableSql, sql, dtFrom, dtTo, activeColumnFilters);
+            var columns = await ReadColumnsAsync(conn, normalizedProvider, executableSql, sql, dtFrom, dtTo, activeColumnFilters);
 
             var searchPredicate = BuildGlobalSearchPredicate(normalizedProvider, columns, searchValue);
 
@@ -1573,7 +1572,7 @@ namespace PeltaVel.ReportViewer.Controllers
         {
             // An unparsable or missing date falls back to 1900-01-01 for the start and today for
             // the end. This lets the range cover all past data by default.
-            var effectiveDtFrom = NormalizeIsoDate(dtFrom, GetStartOfYearIsoDate());
+            var effectiveDtFrom = NormalizeIsoDate(dtFrom, GetDefaultStartIsoDate());
             var effectiveDtTo = NormalizeIsoDate(dtTo, GetTodayIsoDate());
 
             // The bounds are passed as text timestamps. For example, "2024-03-01" to "2024-03-31"
@@ -1605,9 +1604,7 @@ namespace PeltaVel.ReportViewer.Controllers
 
         private static DbConnection CreateDbConnection(string providerName, string connectionString)
         {
-            var p = NormalizeProviderName(providerName);
-
-            switch (p)
+            switch (NormalizeProviderName(providerName))
             {
                 case "sqlserver":
                     return CreateConnectionFromTypeNames(
@@ -1703,7 +1700,7 @@ namespace PeltaVel.ReportViewer.Controllers
             return DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
 
-        private static string GetStartOfYearIsoDate()
+        private static string GetDefaultStartIsoDate()
         {
             // The default start of the range is 1900-01-01, not the current year.
             return new DateTime(1900, 1, 1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);

@@ -33,7 +33,7 @@ namespace PeltaVel.ReportViewer.Helpers
 
         public static string ReadAllText(string relativePath)
         {
-            var (file, resolved, attempts) = ResolveFileInfo(relativePath);
+            var (file, _, attempts) = ResolveFileInfo(relativePath);
 
             if (!file.Exists)
             {
@@ -58,7 +58,7 @@ namespace PeltaVel.ReportViewer.Helpers
 
         public static Stream OpenRead(string relativePath)
         {
-            var (file, resolved, attempts) = ResolveFileInfo(relativePath);
+            var (file, _, attempts) = ResolveFileInfo(relativePath);
 
             if (!file.Exists)
             {
